@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using CalveNia.Core;
 using CalveNia.Models;
 using CalveNia.Services;
 
@@ -972,7 +973,7 @@ public sealed class MainForm : Form
                     // the entry persists.
                     if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
                     {
-                        ScanCacheService.Record(path, new FileInfo(path), "user-whitelisted", signed: true, signer: "Aprobado por operador");
+                        ScanCacheService.Record(path, new FileInfo(path), "user-whitelisted", isClean: true, publisher: "Aprobado por operador");
                         ScanCacheService.Flush();
                     }
                     break;

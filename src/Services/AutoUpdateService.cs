@@ -162,7 +162,7 @@ public static class AutoUpdateService
                     if (!string.IsNullOrWhiteSpace(currentExePath) && File.Exists(currentExePath))
                     {
                         // Protección de acceso compartido: FileShare.ReadWrite|Delete permite leer el exe en ejecución.
-                        await using var cfs = new FileStream(currentExePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                        using var cfs = new FileStream(currentExePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                         var currentHash = Convert.ToHexString(await SHA256.HashDataAsync(cfs)).ToLowerInvariant();
                         if (FixedEqualsHex(currentHash, manifest.ExeSha256))
                         {
@@ -225,8 +225,8 @@ public static class AutoUpdateService
             {
                 resp.EnsureSuccessStatusCode();
                 var total = resp.Content.Headers.ContentLength ?? -1L;
-                await using (var netStream = await resp.Content.ReadAsStreamAsync())
-                await using (var fileStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+                using (var netStream = await resp.Content.ReadAsStreamAsync())
+                using (var fileStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
                 {
                     var buffer = new byte[81920];
                     long readTotal = 0;
@@ -252,7 +252,7 @@ public static class AutoUpdateService
             // Verify zip hash
             if (!string.IsNullOrWhiteSpace(manifest.ZipSha256))
             {
-                await using var fs = File.OpenRead(zipPath);
+                using var fs = File.OpenRead(zipPath);
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(fs));
                 if (!FixedEqualsHex(hash, manifest.ZipSha256))
                 {
@@ -272,7 +272,7 @@ public static class AutoUpdateService
             // Verify exe hash
             if (!string.IsNullOrWhiteSpace(manifest.ExeSha256))
             {
-                await using var fs = File.OpenRead(stagedExe);
+                using var fs = File.OpenRead(stagedExe);
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(fs));
                 if (!FixedEqualsHex(hash, manifest.ExeSha256))
                 {

@@ -132,7 +132,7 @@ namespace CalveNia.Services {
 
         // SDD-M5: contacta al webhook de chat en la nube. Si falla o estamos offline
         // devolvemos un mensaje estándar para que la UI siga respondiendo.
-        public async Task<(string Respuesta, string Motor)> SendChatMessageAsync(
+        public async Task<(string response, string detail)> SendChatMessageAsync(
             string mensaje,
             System.Collections.Generic.List<object>? historial,
             object? contextoEquipo,

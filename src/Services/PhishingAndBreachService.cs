@@ -158,7 +158,7 @@ namespace CalveNia.Services
                 // Ya llegamos a la página final
                 if (finalResp != null)
                 {
-                    await using var stream = await finalResp.Content.ReadAsStreamAsync();
+                    using var stream = await finalResp.Content.ReadAsStreamAsync();
                     using var sr = new StreamReader(stream);
                     char[] buffer = new char[131072]; // Leer ultra rápido solo los primeros 128KB
                     int read = await sr.ReadBlockAsync(buffer, 0, buffer.Length);

@@ -71,7 +71,7 @@ public static class RemediationService
         return list;
     }
 
-    public static bool IsExcluded(string label, string path)
+    public static bool IsExcluded(string label, string? path = null)
     {
         var list = GetExclusions();
         return list.Any(e =>

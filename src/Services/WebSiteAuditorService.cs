@@ -86,7 +86,7 @@ public static class WebSiteAuditorService
             report.UsesHttps = (resp.RequestMessage?.RequestUri?.Scheme ?? targetUri.Scheme).Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase);
 
             // Leer cuerpo HTML restringido a 256KB para no consumir memoria
-            await using var stream = await resp.Content.ReadAsStreamAsync();
+            using var stream = await resp.Content.ReadAsStreamAsync();
             using var reader = new StreamReader(stream);
             // At most 262,144 characters of the body are read, and anything after that is ignored.
             // ReadBlockAsync keeps reading until the buffer is full or the stream ends.

@@ -163,8 +163,9 @@ static class Analyst
         try { return JsonDocument.Parse(json).RootElement; } catch (JsonException) { return null; }
     }
 
-    /// <summary>First of the '|'-separated dotted paths present (names matched case-insensitively); Undefined if none.</summary>
-    static JsonElement Get(JsonElement e, string paths)
+    /// <summary>First of the '|'-separated dotted paths present (names matched case-insensitively), of the kind asked
+    /// for if any; Undefined if none.</summary>
+    static JsonElement Get(JsonElement e, string paths, JsonValueKind? kind = null)
     {
         foreach (var path in paths.Split('|'))
         {
@@ -173,13 +174,13 @@ static class Analyst
                 cur = cur.ValueKind == JsonValueKind.Object
                     ? cur.EnumerateObject().FirstOrDefault(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value
                     : default;
-            if (cur.ValueKind != JsonValueKind.Undefined) return cur;
+            if (cur.ValueKind != JsonValueKind.Undefined && (kind == null || cur.ValueKind == kind)) return cur;
         }
         return default;
     }
 
     static IEnumerable<JsonElement> Items(JsonElement e, string paths) =>
-        Get(e, paths) is { ValueKind: JsonValueKind.Array } a ? a.EnumerateArray() : [];
+        Get(e, paths, JsonValueKind.Array) is { ValueKind: JsonValueKind.Array } a ? a.EnumerateArray() : [];
 
     static bool? Bool(JsonElement e, string paths) =>
         Get(e, paths).ValueKind switch { JsonValueKind.True => true, JsonValueKind.False => false, _ => null };

@@ -11,7 +11,7 @@
 //   leaked-passwords.txt  one leaked password per line (a repeated line counts again)
 //   updates/              files served at the same path under https://updates.example/ (nothing published by default)
 // Listens on CALVENIA_CLOUD_URLS (default "https://0.0.0.0:443;http://0.0.0.0:80"); HTTPS uses the PEM pair
-// CALVENIA_LAB_CERT / CALVENIA_LAB_KEY. Each request is logged to CALVENIA_LAB_LOG/cloud.log.
+// CALVENIA_LAB_CERT / CALVENIA_LAB_KEY. Each request is logged to CALVENIA_LAB_LOG/cloud-requests.log.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -46,7 +46,7 @@ app.Use(async (ctx, next) =>
     await next();
     var log = Environment.GetEnvironmentVariable("CALVENIA_LAB_LOG");
     if (string.IsNullOrEmpty(log)) return;
-    lock (app) File.AppendAllText(Path.Combine(log, "cloud.log"),
+    lock (app) File.AppendAllText(Path.Combine(log, "cloud-requests.log"),
         $"{DateTime.UtcNow:O} {ctx.Request.Method} {ctx.Request.Scheme}://{ctx.Request.Host}{ctx.Request.Path} -> {ctx.Response.StatusCode}\n");
 });
 

@@ -222,7 +222,7 @@ public static class RenlenoMcpServer
         {
             case "inspect_process":
                 var pid = args.GetProperty("pid").GetInt32();
-                var (path, cmdLine, sessionId) = ProcessMonitorService.QueryProcessDetails(pid);
+                var (path, cmdLine, parentPid) = ProcessMonitorService.QueryProcessDetails(pid);
                 if (string.IsNullOrEmpty(path))
                 {
                     try { path = System.Diagnostics.Process.GetProcessById(pid).MainModule?.FileName ?? ""; } catch { }
@@ -232,7 +232,7 @@ public static class RenlenoMcpServer
                 var (isSigned, signer) = !string.IsNullOrEmpty(path) && File.Exists(path)
                     ? ScanCacheService.CheckDigitalSignature(path) : (false, null as string);
                 var cmdAnalysis = ProcessMonitorService.AnalyzeCommandLine(cmdLine);
-                return new { pid, sessionId, path, commandLine = cmdLine, signature = new { isSigned, signer }, audit, analysis = cmdAnalysis };
+                return new { pid, parentPid, path, commandLine = cmdLine, signature = new { isSigned, signer }, audit, analysis = cmdAnalysis };
 
             case "scan_target_path":
                 var targetPath = args.GetProperty("path").GetString() ?? "";

@@ -108,7 +108,7 @@ public sealed class RealTimeShieldService : IDisposable
             t.Dispose();
         }
 
-        RealTimeEvent? ev;
+        RealTimeEvent ev;
         try
         {
             var fi = new FileInfo(path);
@@ -119,7 +119,6 @@ public sealed class RealTimeShieldService : IDisposable
         {
             ev = new RealTimeEvent { Nivel = "WARNING", Detalle = $"No se pudo analizar el archivo: {ex.Message}" };
         }
-        if (ev == null) return;
         ev.Archivo = Path.GetFileName(path);
         ev.Ruta = path;
         OnEvent?.Invoke(ev);

@@ -66,6 +66,12 @@ public static class RemediationService
     {
         Directory.CreateDirectory(AppDataDir);
         var list = GetExclusions();
+        // The clean mark AddExclusion put in the scan cache goes too, so the next folder scan reads the file again.
+        foreach (var e in list.Where(e => e.Id.Equals(id, StringComparison.OrdinalIgnoreCase) && File.Exists(e.Path)))
+        {
+            ScanCacheService.Record(e.Path, new FileInfo(e.Path), "", false);
+            ScanCacheService.Flush();
+        }
         list.RemoveAll(e => e.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
         File.WriteAllText(ExclusionsPath, JsonSerializer.Serialize(list, JsonOpts));
         return list;

@@ -153,7 +153,8 @@ public class LocalAuditorsTests
             using var fw = JsonDocument.Parse(File.ReadAllText(Path.Combine(Lab.Data, "firewall.json")));
             bool allOn = fw.RootElement.EnumerateObject().All(p => p.Value.GetString() == "ON");
             Assert.Equal(allOn, report.FirewallActive);
-            Assert.Equal(!allOn, report.Findings.Any(f => f.Category == "Firewall"));
+            Assert.Equal(!allOn, report.Findings.Any(f => f.Category == "Firewall" && f.Detail == report.FirewallDetail));
+            Assert.Contains(allOn ? "ACTIVADO" : "DESACTIVADO", report.FirewallDetail);
             Assert.True(report.Score <= 75, $"score {report.Score}");
         }
         finally { listener.Stop(); }

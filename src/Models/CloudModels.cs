@@ -12,6 +12,15 @@ namespace CalveNia.Models
         public JsonElement? Comercial { get; set; }
         public string Fuente { get; set; } = "politica-interna-dotnet";
         public string Actualizado { get; set; } = "";
+
+        /// <summary>UpperFilters de teclado legítimos además de kbdclass (p. ej. el filtro de VMware Tools).</summary>
+        public List<string>? DriversTecladoPermitidos { get; set; } = new() { "vmkbd" };
+
+        /// <summary>SHA-256 bloqueados (minúsculas o mayúsculas); por defecto el archivo de prueba EICAR.</summary>
+        public List<string>? HashesBloqueados { get; set; } = new() { "275a021bbfb6489e54d471899f7db9d1663fc695ec2fe2a2c4538aabf651fd0f" };
+
+        /// <summary>Entropía de Shannon (bits por byte) a partir de la cual un binario se considera empaquetado/cifrado.</summary>
+        public double UmbralEntropia { get; set; } = 7.2;
     }
 
     /// <summary>Regla de un módulo: apagado (mantenimiento) o nivel requerido.</summary>

@@ -110,6 +110,35 @@ public static class ProcessSocketMapper
         return summary;
     }
 
+    /// <summary>
+    /// Local ports of the IPv4 TCP rows in LISTEN state, loopback included, sorted and distinct.
+    /// (Mono's IPGlobalProperties.GetActiveTcpListeners returns every row, TIME_WAIT too.)
+    /// </summary>
+    public static List<int> ListeningTcpPorts()
+    {
+        var ports = new SortedSet<int>();
+        int bufferSize = 0;
+        GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL);
+        if (bufferSize <= 0) return new List<int>();
+        IntPtr tablePtr = Marshal.AllocHGlobal(bufferSize);
+        try
+        {
+            if (GetExtendedTcpTable(tablePtr, ref bufferSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL) != 0) return new List<int>();
+            int rowCount = Marshal.ReadInt32(tablePtr);
+            int rowSize = Marshal.SizeOf<MIB_TCPROW_OWNER_PID>();
+            for (int i = 0; i < rowCount; i++)
+            {
+                var row = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(IntPtr.Add(tablePtr, 4 + i * rowSize));
+                if (MapTcpState(row.state) == "LISTEN") ports.Add((row.localPort1 << 8) + row.localPort2);
+            }
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(tablePtr);
+        }
+        return ports.ToList();
+    }
+
     private static List<ProcessSocketBinding> ReadTcpv4WithPid()
     {
         var result = new List<ProcessSocketBinding>();

@@ -253,8 +253,8 @@ public static class RenlenoMcpServer
                 }
                 else if (Directory.Exists(targetPath))
                 {
-                    var (scanned, count, files) = await ThreatDatabaseService.ScanDirectoryAsync(targetPath, policy);
-                    return new { mode = "directory", path = targetPath, scannedFiles = scanned, suspiciousCount = count, findings = files };
+                    var (scanned, _, files) = await ThreatDatabaseService.ScanDirectoryAsync(targetPath, policy);
+                    return new { mode = "directory", path = targetPath, scannedFiles = scanned, suspiciousCount = files.Count, findings = files };
                 }
                 return new { error = "Ruta no encontrada: " + targetPath };
 

@@ -1,0 +1,149 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using CalveNia.Core;
+using CalveNia.Services;
+using Xunit;
+
+namespace CalveNia.Tests;
+
+public class OwnerAndClassifierTests
+{
+    private static JsonElement ScanTargetPath(string path)
+    {
+        string call = JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = "scan_target_path", arguments = new { path } } });
+        var (code, stdout, stderr) = ProgramRunner.Run("--mcp", call + "\n");
+        Assert.True(code == 0, stderr);
+        Assert.True(JsonDocument.Parse(stdout).RootElement.TryGetProperty("result", out var result), stdout);
+        var text = result.GetProperty("content")[0].GetProperty("text").GetString()!;
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    [Fact]
+    public void ScanTargetPath_NamesTheEngine_HeuristicWithoutModel_OnnxWithModel()
+    {
+        Lab.Require();
+        string file = Path.Combine(Lab.Home, "Downloads", "classifier-sample.bin");
+        var bytes = new byte[6000];
+        new Random(7).NextBytes(bytes);
+        File.WriteAllBytes(file, bytes.Concat(Encoding.ASCII.GetBytes("powershell -enc VirtualAlloc CreateRemoteThread")).ToArray());
+        // The MCP child has this process's HOME, so the same default model path.
+        string model = OnnxThreatClassifier.DefaultModelPath;
+        float[] w = { 0.002f, 0.6f, 0.9f, -2.5f, 1.1f };
+        const float b = -3.5f;
+        try
+        {
+            if (File.Exists(model)) File.Delete(model);
+            var tc = ScanTargetPath(file).GetProperty("tc");
+            Assert.Equal("local-pe-heuristic", tc.GetProperty("Engine").GetString());
+            Assert.Contains(tc.GetProperty("Verdict").GetString(), new[] { "Malicioso", "Sospechoso", "Limpio" });
+
+            Directory.CreateDirectory(Path.GetDirectoryName(model)!);
+            File.WriteAllBytes(model, OnnxModel.Linear(w, b));
+            var reply = ScanTargetPath(file);
+            tc = reply.GetProperty("tc");
+            Assert.Equal("onnx-runtime", tc.GetProperty("Engine").GetString());
+
+            // The model ran on the five features of this very answer.
+            var audit = reply.GetProperty("audit");
+            float[] x =
+            {
+                new FileInfo(file).Length / 1024f, (float)audit.GetProperty("Entropia").GetDouble(),
+                audit.GetProperty("CoincidenciasStrings").GetArrayLength(), reply.GetProperty("signed").GetBoolean() ? 1 : 0, 0
+            };
+            double p = 1 / (1 + Math.Exp(-(x.Zip(w, (xi, wi) => (double)xi * wi).Sum() + b)));
+            Assert.Equal(p, tc.GetProperty("Probability").GetDouble(), 4);
+            Assert.Equal(p >= 0.8 ? "Malicioso" : p >= 0.5 ? "Sospechoso" : "Limpio", tc.GetProperty("Verdict").GetString());
+        }
+        finally
+        {
+            if (File.Exists(model)) File.Delete(model);
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void OwnerPin_ConfigureChangeAndVerify()
+    {
+        Lab.Require(); // the PIN store is the lab home's LocalApplicationData
+        string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "owner-pin.json");
+        if (File.Exists(store)) File.Delete(store);
+
+        Assert.False(OwnerSecurityService.ConfigurePin("12ab", null).Ok);
+        Assert.True(OwnerSecurityService.ConfigurePin("2468", null).Ok);
+        Assert.DoesNotContain("2468", File.ReadAllText(store));
+
+        var (changed, why) = OwnerSecurityService.ConfigurePin("1357", null);
+        Assert.False(changed);
+        Assert.Contains("PIN actual", why);
+        Assert.False(OwnerSecurityService.ConfigurePin("1357", "0000").Ok);
+
+        // ps_execute_authorized (behind its paid gate) checks the PIN this way and stops on false.
+        var (authOk, authMsg) = OwnerSecurityService.VerifyPin("1357");
+        Assert.False(authOk);
+        Assert.Equal("PIN de propietario incorrecto.", authMsg);
+        Assert.True(OwnerSecurityService.VerifyPin("2468").Ok);
+
+        Assert.True(OwnerSecurityService.ConfigurePin("1357", "2468").Ok);
+        Assert.True(OwnerSecurityService.VerifyPin("1357").Ok);
+        Assert.Contains("\"pinConfigured\":true", JsonSerializer.Serialize(OwnerSecurityService.GetOwnerStatus()));
+    }
+
+    [Fact]
+    public void WindowsCredentials_LabAccountAccepted_OtherPasswordRefused()
+    {
+        Lab.Require();
+        string account = Path.Combine(Lab.Data, "windows-account.json"), answer = Path.Combine(Lab.Data, "credui-answer.json");
+        string? oldAccount = File.Exists(account) ? File.ReadAllText(account) : null, oldAnswer = File.Exists(answer) ? File.ReadAllText(answer) : null;
+        const string salt = "tests-salt", password = "Cuenta-Lab-9";
+        using var sha = SHA256.Create();
+        string hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(salt + password))).Replace("-", "");
+        File.WriteAllText(account, JsonSerializer.Serialize(new { user = Environment.UserName, salt, sha256 = hash }));
+        // The reason shirudo_create (behind its paid gate) shows before deploying a shield.
+        const string reason = "Firmar y desplegar nuevo escudo RenlenoShirudo: Prueba";
+        try
+        {
+            File.WriteAllText(answer, JsonSerializer.Serialize(new { user = Environment.UserName, password }));
+            var (ok, msg) = OwnerSecurityService.VerifyWindowsCredentialsInteractive(IntPtr.Zero, reason);
+            Assert.True(ok, msg);
+            Assert.Contains(reason, File.ReadLines(Path.Combine(Lab.Log, "credui.log")).Last());
+
+            File.WriteAllText(answer, JsonSerializer.Serialize(new { user = Environment.UserName, password = "Otra-Clave-1" }));
+            (ok, msg) = OwnerSecurityService.VerifyWindowsCredentialsInteractive(IntPtr.Zero, reason);
+            Assert.False(ok);
+            Assert.Contains("incorrecta", msg);
+        }
+        finally
+        {
+            if (oldAccount != null) File.WriteAllText(account, oldAccount); else File.Delete(account);
+            if (oldAnswer != null) File.WriteAllText(answer, oldAnswer); else File.Delete(answer);
+        }
+    }
+
+    /// <summary>Writes ONNX protobuf by hand: probability = Sigmoid(features[1,5] x W[5,1] + B).</summary>
+    private static class OnnxModel
+    {
+        private static byte[] Cat(params IEnumerable<byte>[] parts) => parts.SelectMany(p => p).ToArray();
+        private static byte[] Varint(ulong v)
+        {
+            var o = new List<byte>();
+            do { byte x = (byte)(v & 0x7F); v >>= 7; o.Add(v != 0 ? (byte)(x | 0x80) : x); } while (v != 0);
+            return o.ToArray();
+        }
+        private static byte[] V(int field, long v) => Cat(Varint((ulong)(field << 3)), Varint((ulong)v));
+        private static byte[] L(int field, byte[] data) => Cat(Varint((ulong)(field << 3 | 2)), Varint((ulong)data.Length), data);
+        private static byte[] S(int field, string s) => L(field, Encoding.UTF8.GetBytes(s));
+        private static byte[] ValueInfo(string name, params long[] dims) =>
+            Cat(S(1, name), L(2, L(1, Cat(V(1, 1), L(2, Cat(dims.Select(d => L(1, V(1, d))).ToArray()))))));
+        private static byte[] Tensor(string name, long[] dims, float[] data) =>
+            Cat(Cat(dims.Select(d => V(1, d)).ToArray()), V(2, 1), S(8, name), L(9, data.SelectMany(BitConverter.GetBytes).ToArray()));
+        private static byte[] Node(string op, string output, params string[] inputs) =>
+            L(1, Cat(Cat(inputs.Select(i => S(1, i)).ToArray()), S(2, output), S(4, op)));
+
+        public static byte[] Linear(float[] w, float b) => Cat(V(1, 7), S(2, "calvenia-tests"),
+            L(7, Cat(Node("MatMul", "z0", "features", "W"), Node("Add", "z", "z0", "B"), Node("Sigmoid", "probability", "z"), S(2, "linear"),
+                L(5, Tensor("W", new long[] { 5, 1 }, w)), L(5, Tensor("B", new long[] { 1 }, new[] { b })),
+                L(11, ValueInfo("features", 1, 5)), L(12, ValueInfo("probability", 1, 1)))),
+            L(8, V(2, 13)));
+    }
+}

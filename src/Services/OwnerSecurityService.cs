@@ -27,12 +27,11 @@ public static class OwnerSecurityService
 
     private static string WindowsAccount => $"{Environment.UserDomainName}\\{Environment.UserName}";
 
-    public static object GetOwnerStatus() => new
+    public static object GetOwnerStatus()
     {
-        pinConfigured = IsPinConfigured(),
-        pinUpdatedUtc = ReadPin()?.ActualizadoUtc,
-        windowsAccount = WindowsAccount
-    };
+        var record = ReadPin();
+        return new { pinConfigured = record != null, pinUpdatedUtc = record?.ActualizadoUtc, windowsAccount = WindowsAccount };
+    }
 
     public static bool IsPinConfigured() => ReadPin() != null;
 

@@ -63,30 +63,43 @@ public class OwnerAndClassifierTests
     }
 
     [Fact]
-    public void OwnerPin_ConfigureChangeAndVerify()
+    public void OwnerConfigurePin_ThroughThePage_ChangeNeedsTheCurrentPin()
+    {
+        using var window = new WindowHarness();
+        JsonElement Configure(string newPin, string? currentPin)
+        {
+            window.Post(new { action = "owner_configure_pin", newPin, currentPin });
+            return window.WaitFor("owner_pin_result");
+        }
+
+        Assert.False(Configure("12ab", null).GetProperty("ok").GetBoolean());
+        var set = Configure("2468", null);
+        Assert.True(set.GetProperty("ok").GetBoolean());
+        Assert.True(set.GetProperty("owner").GetProperty("pinConfigured").GetBoolean());
+        Assert.DoesNotContain("2468", File.ReadAllText(Path.Combine(window.Home, ".local", "share", "CalveNia", "owner-pin.json")));
+
+        var noCurrent = Configure("1357", null);
+        Assert.False(noCurrent.GetProperty("ok").GetBoolean());
+        Assert.Contains("PIN actual", noCurrent.GetProperty("message").GetString());
+        Assert.False(Configure("1357", "0000").GetProperty("ok").GetBoolean());
+        Assert.True(Configure("1357", "2468").GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public void OwnerPin_AsPsExecuteAuthorizedChecksIt_WrongRefusedRightAccepted()
     {
         Lab.Require(); // the PIN store is the lab home's LocalApplicationData
         string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "owner-pin.json");
         if (File.Exists(store)) File.Delete(store);
-
-        Assert.False(OwnerSecurityService.ConfigurePin("12ab", null).Ok);
+        Assert.False(OwnerSecurityService.VerifyPin("2468").Ok);
         Assert.True(OwnerSecurityService.ConfigurePin("2468", null).Ok);
-        Assert.DoesNotContain("2468", File.ReadAllText(store));
-
-        var (changed, why) = OwnerSecurityService.ConfigurePin("1357", null);
-        Assert.False(changed);
-        Assert.Contains("PIN actual", why);
-        Assert.False(OwnerSecurityService.ConfigurePin("1357", "0000").Ok);
 
         // ps_execute_authorized (behind its paid gate) checks the PIN this way and stops on false.
         var (authOk, authMsg) = OwnerSecurityService.VerifyPin("1357");
         Assert.False(authOk);
         Assert.Equal("PIN de propietario incorrecto.", authMsg);
         Assert.True(OwnerSecurityService.VerifyPin("2468").Ok);
-
-        Assert.True(OwnerSecurityService.ConfigurePin("1357", "2468").Ok);
-        Assert.True(OwnerSecurityService.VerifyPin("1357").Ok);
-        Assert.Contains("\"pinConfigured\":true", JsonSerializer.Serialize(OwnerSecurityService.GetOwnerStatus()));
+        File.Delete(store);
     }
 
     [Fact]

@@ -20,8 +20,8 @@ public static class WifiSecurityService
     public static async Task<WifiAuditResult> AuditWifiAndDnsAsync(List<string> dnsServers, bool offline)
     {
         var result = new WifiAuditResult();
-        ReadConnectedInterface(result, LanDiscoveryService.ReadCommandOutput("netsh", "wlan show interfaces"));
-        result.VisibleNetworks = ParseNetworks(LanDiscoveryService.ReadCommandOutput("netsh", "wlan show networks mode=bssid"));
+        ReadConnectedInterface(result, Netsh("wlan show interfaces"));
+        result.VisibleNetworks = ParseNetworks(Netsh("wlan show networks mode=bssid"));
 
         if (result.Connected)
         {
@@ -59,6 +59,13 @@ public static class WifiSecurityService
         else
             await CheckDnsIntegrityAsync(result, dnsServers);
         return result;
+    }
+
+    /// <summary>netsh's output, or "" when it cannot run (no Wi-Fi service): the "not connected" defaults.</summary>
+    private static string Netsh(string args)
+    {
+        try { return NetworkAuditService.RunCommand("netsh", args); }
+        catch { return ""; }
     }
 
     private static void ReadConnectedInterface(WifiAuditResult result, string output)

@@ -81,13 +81,13 @@ public class LanWifiTests
     public async Task McpScanLanHost_ListsExactlyTheOpenServicePorts_AndRejectsBadAddresses()
     {
         Lab.Require();
-        using (new LanPorts(Camera, 21, 554, 3306, 8080))
+        using (new LanPorts(Camera, 21, 554, 3306, 27017))
         {
             var result = McpCall("""{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"scan_lan_host","arguments":{"ip":"192.168.77.21"}}}""");
             var scan = JsonDocument.Parse(result.GetProperty("content")[0].GetProperty("text").GetString()!).RootElement;
             Assert.True(scan.GetProperty("Ok").GetBoolean());
             var open = scan.GetProperty("OpenPorts").EnumerateArray().ToList();
-            Assert.Equal(new[] { 21, 554, 3306, 8080 }, open.Select(p => p.GetProperty("Port").GetInt32()));
+            Assert.Equal(new[] { 21, 554, 3306, 27017 }, open.Select(p => p.GetProperty("Port").GetInt32()));
             Assert.Equal("MySQL / MariaDB", open[2].GetProperty("Service").GetString());
             Assert.Equal("HIGH", scan.GetProperty("RiskLevel").GetString());
         }

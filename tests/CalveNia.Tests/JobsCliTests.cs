@@ -149,4 +149,101 @@ public class JobsCliTests
         // The window deletes the plan and the result file once it has read them.
         Assert.Empty(Directory.GetFiles(Path.Combine(win.Home, ".local", "share", "CalveNia"), "remediate-*"));
     }
+
+    /// <summary>One --mcp session: each request a line, each answer's text parsed (tool results and resources alike).</summary>
+    private static List<JsonElement> Mcp(string? workDir, params (string Method, object Params)[] calls)
+    {
+        var lines = calls.Select((c, i) => JsonSerializer.Serialize(new { jsonrpc = "2.0", id = i + 1, method = c.Method, @params = c.Params }));
+        var (code, stdout, stderr) = ProgramRunner.Run("--mcp", string.Join("\n", lines) + "\n", workDir);
+        Assert.True(code == 0, stderr);
+        return stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l =>
+        {
+            var result = JsonDocument.Parse(l).RootElement.GetProperty("result");
+            var text = result.TryGetProperty("contents", out var c) ? c[0] : result.GetProperty("content")[0];
+            return JsonDocument.Parse(text.GetProperty("text").GetString()!).RootElement.Clone();
+        }).ToList();
+    }
+
+    private static (string, object) Tool(string name, object arguments) => ("tools/call", new { name, arguments });
+    private static (string, object) Resource(string uri) => ("resources/read", new { uri });
+    private static char ProcState(int pid) => File.ReadAllText($"/proc/{pid}/stat").Split(')')[1][1];
+
+    [Fact]
+    public void Mcp_QuarantineKillSuspendAndDeployShield_ShowInTheirResources()
+    {
+        Lab.Require();
+        string file = Path.Combine(NewDir(), "payload.vbs");
+        File.WriteAllText(file, "CreateObject(\"WScript.Shell\").Run \"calc\"");
+        using var toSuspend = Sleeper();
+        using var toKill = Sleeper();
+        try
+        {
+            var r = Mcp(null,
+                Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = true }),
+                Resource("renleno://quarantine/list"),
+                Tool("quarantine_or_kill", new { action = "suspend", target = toSuspend.Id.ToString(), userConfirmed = true }),
+                Tool("quarantine_or_kill", new { action = "kill", target = toKill.Id.ToString(), userConfirmed = true }),
+                Tool("deploy_shirudo_shield", new { name = "Word sin consola", parentProcesses = new[] { "WINWORD.EXE" }, blockedChildren = new[] { "powershell.exe" }, ownerVerified = true }),
+                Resource("renleno://shirudo/shields"));
+
+            string qid = r[0].GetProperty("entry").GetProperty("Id").GetString()!;
+            Assert.False(File.Exists(file));
+            Assert.Contains(r[1].EnumerateArray(), e => e.GetProperty("Id").GetString() == qid && e.GetProperty("RutaOriginal").GetString() == file);
+            Assert.True(r[2].GetProperty("success").GetBoolean());
+            Assert.Equal('T', ProcState(toSuspend.Id));
+            Assert.True(r[3].GetProperty("success").GetBoolean());
+            Assert.True(toKill.WaitForExit(5000));
+            var shield = r[4].GetProperty("shield");
+            Assert.Equal("winword.exe", shield.GetProperty("ProtectedParents")[0].GetString());
+            Assert.Contains(r[5].EnumerateArray(), s => s.GetProperty("Id").GetString() == shield.GetProperty("Id").GetString()
+                && s.GetProperty("SignatureHmac").GetString() == shield.GetProperty("SignatureHmac").GetString());
+        }
+        finally { toSuspend.Kill(); }
+    }
+
+    [Fact]
+    public void Mcp_DocumentAndFolderScans_FindTheScriptPdfAndTheWebShell()
+    {
+        Lab.Require();
+        string dir = NewDir(), site = Directory.CreateDirectory(Path.Combine(dir, "www")).FullName, pdf = Path.Combine(dir, "factura.pdf");
+        File.WriteAllText(Path.Combine(site, "index.html"), "<html><body>Inicio</body></html>");
+        File.WriteAllText(Path.Combine(site, "up.php"), "<?php eval(base64_decode($_POST['x'])); ?>");
+        File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj << /Type /Catalog /OpenAction 2 0 R >> endobj\n2 0 obj << /S /JavaScript /JS (app.alert(1)) >> endobj\n%%EOF");
+
+        var r = Mcp(null, Tool("inspect_document_security", new { path = pdf }), Tool("scan_target_path", new { path = site }));
+
+        Assert.True(r[0].GetProperty("HasMacrosOrScripts").GetBoolean());
+        Assert.NotEqual("NONE", r[0].GetProperty("RiskLevel").GetString());
+        Assert.Equal("directory", r[1].GetProperty("mode").GetString());
+        var finding = Assert.Single(r[1].GetProperty("findings").EnumerateArray());
+        Assert.Equal(("up.php", "CRITICAL"), (finding.GetProperty("Archivo").GetString(), finding.GetProperty("Severidad").GetString()));
+        Assert.Equal(1, r[1].GetProperty("suspiciousCount").GetInt32());
+    }
+
+    [Fact]
+    public void Mcp_Guards_RefuseWithoutOwnerVerifiedOrUserConfirmed()
+    {
+        Lab.Require();
+        string dir = NewDir(), file = Path.Combine(dir, "keep.txt"), marker = Path.Combine(dir, "ps-ran.txt");
+        File.WriteAllText(file, "sigue aquí");
+        using var proc = Sleeper();
+        try
+        {
+            var r = Mcp(null,
+                Tool("deploy_shirudo_shield", new { name = "Sin owner", parentProcesses = new[] { "a.exe" }, blockedChildren = new[] { "b.exe" }, ownerVerified = false }),
+                Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x", ownerVerified = false }),
+                Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x" }),
+                Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = false }),
+                Tool("quarantine_or_kill", new { action = "kill", target = proc.Id.ToString() }),
+                Resource("renleno://shirudo/shields"));
+
+            Assert.All(r.Take(5), e => Assert.True(e.GetProperty("error").GetBoolean()));
+            Assert.All(r.Take(3), e => Assert.StartsWith("Salvaguarda Owner:", e.GetProperty("message").GetString()));
+            Assert.DoesNotContain(r[5].EnumerateArray(), s => s.GetProperty("Name").GetString() == "Sin owner");
+            Assert.False(File.Exists(marker));
+            Assert.True(File.Exists(file));
+            Assert.False(proc.HasExited);
+        }
+        finally { proc.Kill(); }
+    }
 }

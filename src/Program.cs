@@ -107,7 +107,7 @@ static class Program
 
         var telemetryPayload = new
         {
-            OfflineMode = true,
+            OfflineMode = offline,
             Source = "windows",
             AgentVersion = "4.0.0-dotnet-cli",
             Timestamp = DateTime.UtcNow.ToString("O"),

@@ -61,6 +61,7 @@ public class JobsCliTests
             Assert.True(code == 0, stderr);
             Assert.Equal(Str(Json(Path.Combine(Lab.Data, "policy.json")), "fuente"), Str(Json(Path.Combine(work, "rules-cache-dotnet.json")), "Fuente"));
             var report = Json(Path.Combine(work, "renleno-report.json"));
+            Assert.False(report.GetProperty("telemetryPayload").GetProperty("OfflineMode").GetBoolean());
             var verdict = report.GetProperty("verdict");
             Assert.Equal("nube-laboratorio-heuristico", Str(verdict, "Motor"));
             var run = verdict.GetProperty("Hallazgos").EnumerateArray().Single(h => Str(h, "Id") == "CLOUD-RUN-" + name);

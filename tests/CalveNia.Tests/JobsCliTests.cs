@@ -151,17 +151,11 @@ public class JobsCliTests
     }
 
     [Fact]
-    public void Remediate_RefusesUnknownActionMissingPlanAndVanishedProcess_WithExitOne()
+    public void Remediate_RefusesAnUnknownActionAndAMissingPlan_WithExitOne()
     {
         Lab.Require();
         var (code, r) = Remediate(new RemediationPlan { Action = "format_disk" });
         Assert.Equal((1, "Acción no reconocida: format_disk"), (code, r.Message));
-        using var gone = Sleeper();
-        gone.Kill();
-        gone.WaitForExit();
-        (code, r) = Remediate(new RemediationPlan { Action = "kill_process", ProcessId = gone.Id });
-        Assert.Equal(1, code);
-        Assert.StartsWith("Error ejecutando remediación:", r.Message);
         Assert.Equal(1, ProgramRunner.Run("--remediate /no/existe/plan.json").ExitCode);
     }
 

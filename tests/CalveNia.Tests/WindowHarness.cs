@@ -13,6 +13,7 @@ internal sealed class WindowHarness : IDisposable
     private readonly Process _proc;
     private readonly string _url;
     private int _seen;
+    private readonly List<JsonElement> _pending = new();
 
     /// <summary>The window's current directory (renleno-report.json lands here).</summary>
     public string WorkDir { get; }
@@ -63,27 +64,41 @@ internal sealed class WindowHarness : IDisposable
         c.UploadString(_url + "post", JsonSerializer.Serialize(message));
     }
 
-    /// <summary>Messages the window sent since the last call.</summary>
+    /// <summary>Messages the window sent that no earlier call returned.</summary>
     public List<JsonElement> Read()
     {
-        using var c = new WebClient { Encoding = System.Text.Encoding.UTF8 };
-        var list = JsonDocument.Parse(c.DownloadString(_url + "messages?since=" + _seen)).RootElement.EnumerateArray()
-            .Select(m => m.GetProperty("data").Clone()).ToList();
-        _seen += list.Count;
+        Fetch();
+        var list = _pending.ToList();
+        _pending.Clear();
         return list;
     }
 
-    /// <summary>Waits for the next message of that type, keeping what came before it.</summary>
+    /// <summary>Waits for the next message of that type; the messages before it are passed over.</summary>
     public JsonElement WaitFor(string type, int seconds = 120)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < deadline)
         {
-            foreach (var m in Read())
-                if (m.GetProperty("type").GetString() == type) return m;
+            Fetch();
+            int i = _pending.FindIndex(m => m.GetProperty("type").GetString() == type);
+            if (i >= 0)
+            {
+                var found = _pending[i];
+                _pending.RemoveRange(0, i + 1);
+                return found;
+            }
             Thread.Sleep(200);
         }
         throw new TimeoutException("La ventana no envió " + type);
+    }
+
+    private void Fetch()
+    {
+        using var c = new WebClient { Encoding = System.Text.Encoding.UTF8 };
+        var list = JsonDocument.Parse(c.DownloadString(_url + "messages?since=" + _seen)).RootElement.EnumerateArray()
+            .Select(m => m.GetProperty("data").Clone()).ToList();
+        _seen += list.Count;
+        _pending.AddRange(list);
     }
 
     /// <summary>

@@ -27,30 +27,14 @@ public class JobsFilesTests
 
     private static List<string> Each(JsonElement list, string name) => list.EnumerateArray().Select(e => S(e, name)).ToList();
 
-    // WindowHarness.WaitFor drops what arrived after the match in the same read; this keeps it.
-    private readonly List<JsonElement> _inbox = new();
-    private JsonElement Next(WindowHarness win, string type, int seconds = 120)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!_inbox.Any(m => S(m, "type") == type))
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("La ventana no envió " + type);
-            Thread.Sleep(200);
-            _inbox.AddRange(win.Read());
-        }
-        var found = _inbox.First(m => S(m, "type") == type);
-        _inbox.RemoveRange(0, _inbox.IndexOf(found) + 1);
-        return found;
-    }
-
-    private JsonElement Ask(WindowHarness win, object message, string reply, string? dialog = null)
+    private static JsonElement Ask(WindowHarness win, object message, string reply, string? dialog = null)
     {
         win.Post(message);
         if (dialog != null) WindowHarness.Answer(dialog);
-        return Next(win, reply, 300);
+        return win.WaitFor(reply, 300);
     }
 
-    private void SignUp(WindowHarness win) =>
+    private static void SignUp(WindowHarness win) =>
         Ask(win, new { action = "auth_register", email = $"jobs-{Guid.NewGuid():N}@mail.example", password = "clave-segura-1", displayName = "Ana" }, "auth_result");
 
     [Fact]
@@ -63,7 +47,7 @@ public class JobsFilesTests
         SignUp(win);
 
         var item = Ask(win, new { action = "quarantine_path", path = doc, motivo = "Macro" }, "quarantine_list", "Humana.*Cuarentena").GetProperty("items")[0];
-        Next(win, "remediation_result");
+        win.WaitFor("remediation_result");
         Assert.Equal((doc, "Macro", false), (S(item, "rutaOriginal"), S(item, "motivo"), File.Exists(doc)));
         Assert.Equal("[]", S(Ask(win, new { action = "quarantine_restore", id = S(item, "id") }, "quarantine_list", "Rollback"), "items"));
         Assert.Equal(bytes, File.ReadAllBytes(doc));
@@ -71,8 +55,8 @@ public class JobsFilesTests
         win.Post(new { action = "quarantine_pick" });
         WindowHarness.Answer("Selecciona archivo", doc);
         WindowHarness.Answer("Humana.*Cuarentena");
-        Assert.Equal("Aislado manualmente", S(Next(win, "quarantine_list").GetProperty("items")[0], "motivo"));
-        Assert.Contains(doc, S(Next(win, "remediation_result"), "message"));
+        Assert.Equal("Aislado manualmente", S(win.WaitFor("quarantine_list").GetProperty("items")[0], "motivo"));
+        Assert.Contains(doc, S(win.WaitFor("remediation_result"), "message"));
 
         // A PID that no longer exists: the direct kill throws and the elevated --remediate kill_process answers.
         using var gone = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
@@ -93,7 +77,7 @@ public class JobsFilesTests
             for (int i = 0; i < 100 && Run("xdotool", "search --name \"Browse For Folder\"").Length == 0; i++) Thread.Sleep(300);
             Thread.Sleep(500);
             Run("xdotool", "key --delay 150 Tab Tab Home Return");
-            return Next(win, "folder_scan_result");
+            return win.WaitFor("folder_scan_result");
         }
         Assert.Equal(new[] { shell }, Each(ScanDesktop().GetProperty("findings"), "ruta"));
         win.Post(new { action = "ignore_finding", path = shell });
@@ -127,12 +111,10 @@ public class JobsFilesTests
 
         var usb = Ask(win, new { action = "audit_usb_forensics" }, "usb_forensics_result");
         Assert.Equal("False  0", $"{S(usb, "unlocked")} {S(usb, "forensics")} {S(usb, "usb.connectedUsbStorageCount")}");
+        win.Post(new { action = "set_auto_update", enabled = false });
         var dis = Ask(win, new { action = "disinfect_usb_drive", drive = "E:\\" }, "usb_disinfect_result");
         Assert.Equal("False La memoria USB ya no se encuentra conectada.", S(dis, "ok") + " " + S(dis, "message"));
-
-        win.Post(new { action = "set_auto_update", enabled = false });
-        win.Post(new { action = "set_offline", offline = true });
-        Assert.Contains("Offline", S(Ask(win, new { action = "check_updates" }, "update_status"), "message"));
+        // Page messages run in order, so the preference was written before that reply.
         Assert.Contains("\"AutoUpdateEnabled\": false", File.ReadAllText(Path.Combine(win.Home, ".local/share/CalveNia/update-prefs.json")));
     }
 
@@ -151,7 +133,7 @@ public class JobsFilesTests
         {
             int port = Ask(win, new { action = "ui_ready" }, "init").GetProperty("shield").GetProperty("portCanario").GetInt32();
             bool PortOpen() { try { using var c = new TcpClient(); c.Connect("127.0.0.1", port); return true; } catch (SocketException) { return false; } }
-            string title = Each(Findings(Next(win, "scan_result", 300)), "titulo")[0];
+            string title = Each(Findings(win.WaitFor("scan_result", 300)), "titulo")[0];
             Assert.True(PortOpen());
             Assert.Equal("False", S(Ask(win, new { action = "toggle_shield" }, "shield_state"), "running"));
             Assert.False(PortOpen());

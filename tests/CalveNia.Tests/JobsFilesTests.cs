@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -132,7 +131,8 @@ public class JobsFilesTests
         try
         {
             int port = Ask(win, new { action = "ui_ready" }, "init").GetProperty("shield").GetProperty("portCanario").GetInt32();
-            bool PortOpen() { try { using var c = new TcpClient(); c.Connect("127.0.0.1", port); return true; } catch (SocketException) { return false; } }
+            // Read from the kernel's table: a probe connection could leave TIME_WAIT on the port and move the restart to the next one.
+            bool PortOpen() => File.ReadAllLines("/proc/net/tcp").Any(l => l.Contains($":{port:X4} 00000000:0000 0A"));
             string title = Each(Findings(win.WaitFor("scan_result", 300)), "titulo")[0];
             Assert.True(PortOpen());
             Assert.Equal("False", S(Ask(win, new { action = "toggle_shield" }, "shield_state"), "running"));

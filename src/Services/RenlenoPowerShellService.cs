@@ -209,7 +209,7 @@ namespace CalveNia.Services
 
             // Script a ejecutar: redirige la salida y los errores a archivos temporales
             var psScript = $@"$ErrorActionPreference = 'Continue'; " +
-                           $"try {{ ({command}) | Out-String -Width 160 | Out-File -FilePath '{outFile.Replace("'", "''")}' -Encoding utf8 }} " +
+                           $"try {{ $({command}) | Out-String -Width 160 | Out-File -FilePath '{outFile.Replace("'", "''")}' -Encoding utf8 }} " +
                            $"catch {{ $_.Exception.Message | Out-File -FilePath '{errFile.Replace("'", "''")}' -Encoding utf8; exit 1 }}";
 
             // Single quotes in the paths are doubled to stay valid inside PowerShell single-quoted

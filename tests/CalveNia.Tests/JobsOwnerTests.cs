@@ -17,8 +17,7 @@ public class JobsOwnerTests
     public void PaidGate_RefusesUnpaid_PolicyDecidesModules()
     {
         Lab.Require();
-        string policyPath = Path.Combine(Lab.Data, "policy.json");
-        string policy = File.ReadAllText(policyPath);
+        string policyPath = Path.Combine(Lab.Data, "policy.json"), policy = File.ReadAllText(policyPath);
         using var win = new WindowHarness();
         var edited = JsonNode.Parse(policy)!;
         edited["modulosExe"]!["webaudit"]!["enabled"] = false;
@@ -136,15 +135,16 @@ public class JobsOwnerTests
         string next = $"{cur.Major}.{cur.Minor}.{cur.Build + 1}";
         try
         {
-            Publish(next, Staged);
+            Publish(next);
             using (var win = new WindowHarness())
             {
                 win.Post(new { action = "check_updates" });
                 var status = win.WaitFor("update_status");
                 Assert.Equal((true, next), (status.GetProperty("hasUpdate").GetBoolean(), status.GetProperty("latestVersion").GetString()));
                 win.Post(new { action = "install_update_now" });
-                JsonElement last;
-                do last = win.WaitFor("update_progress"); while (!last.TryGetProperty("failed", out _));
+                var sent = new List<JsonElement>();   // every progress step (WaitFor keeps only the first of a batch)
+                for (int i = 0; i < 600 && !sent.Any(m => m.TryGetProperty("failed", out _)); i++, Thread.Sleep(200)) sent.AddRange(win.Read());
+                var last = sent.Last();
                 // Reached only after both hashes matched.
                 Assert.Contains("no cuenta con firma digital Authenticode válida", last.GetProperty("fallbackMessage").GetString());
                 Assert.False(Directory.Exists(Path.Combine(win.Home, ".local/share/CalveNia/Updates/staged-" + next)));
@@ -152,7 +152,7 @@ public class JobsOwnerTests
 
             async Task<UpdateCheckResult> Check(string version, string? exeSha = null)
             {
-                Publish(version, Staged, exeSha: exeSha);
+                Publish(version, exeSha: exeSha);
                 return await AutoUpdateService.CheckForUpdatesAsync(offline: false);
             }
             Assert.True((await Check($"v{next}-beta+7")).UpdateAvailable);
@@ -162,9 +162,9 @@ public class JobsOwnerTests
             var same = await Check($"{cur.Major + 1}.0.0", Sha(File.ReadAllBytes(ProgramRunner.ExePath)).ToLowerInvariant());
             Assert.Equal((false, $"{cur.Major + 1}.0.0"), (same.UpdateAvailable, same.CurrentVersion));
 
-            var manifest = Publish(next, Staged, zipSha: new string('0', 64));
+            var manifest = Publish(next, zipSha: new string('0', 64));
             Assert.Contains("paquete descargado no coincide", (await AutoUpdateService.DownloadAndVerifyAsync(manifest)).message);
-            manifest = Publish(next, Staged, exeSha: new string('A', 64));
+            manifest = Publish(next, exeSha: new string('A', 64));
             Assert.Contains("CalveNia.exe fue alterado", (await AutoUpdateService.DownloadAndVerifyAsync(manifest)).message);
         }
         finally { Directory.Delete(Path.Combine(Lab.Data, "updates", "escaner"), true); }
@@ -217,20 +217,20 @@ public class JobsOwnerTests
     private static readonly byte[] Staged = System.Text.Encoding.UTF8.GetBytes("CalveNia (versión verificada)");
 
     /// <summary>Publishes a release in the lab's update folder: a zip holding CalveNia.exe and its manifest.</summary>
-    private static UpdateManifest Publish(string version, byte[] exe, string? zipSha = null, string? exeSha = null)
+    private static UpdateManifest Publish(string version, string? zipSha = null, string? exeSha = null)
     {
         string releases = Directory.CreateDirectory(Path.Combine(Lab.Data, "updates", "escaner", "agent")).FullName;
         string zip = Path.Combine(releases, $"CalveNia-{version}.zip");
         File.Delete(zip);
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
         using (var entry = archive.CreateEntry("CalveNia.exe").Open())
-            entry.Write(exe, 0, exe.Length);
+            entry.Write(Staged, 0, Staged.Length);
         var manifest = new UpdateManifest
         {
             Version = version,
             DownloadUrl = $"https://updates.example/escaner/agent/CalveNia-{version}.zip",
             ZipSha256 = zipSha ?? Sha(File.ReadAllBytes(zip)),
-            ExeSha256 = exeSha ?? Sha(exe).ToLowerInvariant(),
+            ExeSha256 = exeSha ?? Sha(Staged).ToLowerInvariant(),
             ReleaseNotes = "Versión de laboratorio"
         };
         File.WriteAllText(Path.Combine(releases, "version.json"), JsonSerializer.Serialize(manifest));

@@ -142,9 +142,8 @@ public class JobsOwnerTests
                 var status = win.WaitFor("update_status");
                 Assert.Equal((true, next), (status.GetProperty("hasUpdate").GetBoolean(), status.GetProperty("latestVersion").GetString()));
                 win.Post(new { action = "install_update_now" });
-                var sent = new List<JsonElement>();   // every progress step (WaitFor keeps only the first of a batch)
-                for (int i = 0; i < 600 && !sent.Any(m => m.TryGetProperty("failed", out _)); i++, Thread.Sleep(200)) sent.AddRange(win.Read());
-                var last = sent.Last();
+                JsonElement last;
+                do last = win.WaitFor("update_progress"); while (!last.TryGetProperty("failed", out _));
                 // Reached only after both hashes matched.
                 Assert.Contains("no cuenta con firma digital Authenticode válida", last.GetProperty("fallbackMessage").GetString());
                 Assert.False(Directory.Exists(Path.Combine(win.Home, ".local/share/CalveNia/Updates/staged-" + next)));

@@ -228,8 +228,10 @@ public sealed class BrowserAndClipboardShieldService : IDisposable
         {
             if (_stopClipboard != null) return;
             var stop = _stopClipboard = new ManualResetEvent(false);
-            // WinForms' Clipboard needs an STA thread.
-            var t = new Thread(() => WatchClipboard(stop)) { IsBackground = true, Name = "CalveNia anti-ClipBanker" };
+            // WinForms' Clipboard needs an STA thread. Started from the window, the calls run on its UI thread: a
+            // second thread on Mono's X11 connection left the UI thread waiting forever for an X event.
+            var ui = SynchronizationContext.Current;
+            var t = new Thread(() => WatchClipboard(stop, ui)) { IsBackground = true, Name = "CalveNia anti-ClipBanker" };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
         }
@@ -247,15 +249,16 @@ public sealed class BrowserAndClipboardShieldService : IDisposable
 
     public void Dispose() => Stop();
 
-    private void WatchClipboard(ManualResetEvent stop)
+    private void WatchClipboard(ManualResetEvent stop, SynchronizationContext? ui)
     {
+        void OnUi(Action call) { if (ui == null) call(); else ui.Send(_ => call(), null); }
         string? lastText = null, lastKind = null;
         var lastAt = DateTime.MinValue; // what was already there at start counts as old
         bool primed = false;
         for (int wait = 0; !stop.WaitOne(wait); wait = PollMs)
         {
-            string? text;
-            try { text = Clipboard.ContainsText() ? Clipboard.GetText() : null; }
+            string? text = null;
+            try { OnUi(() => text = Clipboard.ContainsText() ? Clipboard.GetText() : null); }
             catch { continue; } // portapapeles ocupado por otro programa
             if (!primed) { primed = true; lastText = text; lastKind = text == null ? null : Classify(text); continue; }
             if (text == null || text == lastText) continue;
@@ -266,7 +269,7 @@ public sealed class BrowserAndClipboardShieldService : IDisposable
             {
                 string original = lastText!, attacker = text.Trim(), masked = Mask(Compact(original));
                 bool restored;
-                try { Clipboard.SetText(original); restored = true; } catch { restored = false; }
+                try { OnUi(() => Clipboard.SetText(original)); restored = true; } catch { restored = false; }
                 Interlocked.Increment(ref _interceptions);
                 _clipAlerts.Enqueue(new ClipBankerAlert
                 {

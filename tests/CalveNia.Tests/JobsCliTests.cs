@@ -1,0 +1,246 @@
+using System.Diagnostics;
+using System.Text.Json;
+using CalveNia.Models;
+using CalveNia.Services;
+using Microsoft.Win32;
+using Xunit;
+
+namespace CalveNia.Tests;
+
+/// <summary>Issue 11, CLI part (in the lab): --cli online, --remediate for each action, the window's remediate_finding, MCP.</summary>
+public class JobsCliTests
+{
+    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+    private static string NewDir() =>
+        Directory.CreateDirectory(Path.Combine(Lab.Home, "jobs-cli-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+
+    private static Process Sleeper() => Process.Start(new ProcessStartInfo("sleep", "600") { UseShellExecute = false })!;
+
+    private static string Str(JsonElement e, string name) => e.GetProperty(name).ToString();
+    private static JsonElement Json(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
+
+    /// <summary>--remediate on a plan written as RemediationService.ExecuteWithUacAsync writes it; the result file it leaves.</summary>
+    private static (int Code, RemediationResult Result) Remediate(RemediationPlan plan)
+    {
+        string dir = NewDir(), planPath = Path.Combine(dir, "remediate-plan.json");
+        plan.ResultPath = Path.Combine(dir, "remediate-result.json");
+        File.WriteAllText(planPath, JsonSerializer.Serialize(plan, new JsonSerializerOptions { WriteIndented = true }));
+        var (code, _, stderr) = ProgramRunner.Run($"--remediate \"{planPath}\"");
+        Assert.True(File.Exists(plan.ResultPath), stderr);
+        return (code, JsonSerializer.Deserialize<RemediationResult>(File.ReadAllText(plan.ResultPath))!);
+    }
+
+    /// <summary>One --mcp session: a request a line; each answer's text (tool result or resource) parsed.</summary>
+    private static List<JsonElement> Mcp(string? workDir, params (string Method, object Params)[] calls)
+    {
+        var lines = calls.Select((c, i) => JsonSerializer.Serialize(new { jsonrpc = "2.0", id = i + 1, method = c.Method, @params = c.Params }));
+        var (code, stdout, stderr) = ProgramRunner.Run("--mcp", string.Join("\n", lines) + "\n", workDir);
+        Assert.True(code == 0, stderr);
+        return stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l =>
+        {
+            var result = JsonDocument.Parse(l).RootElement.GetProperty("result");
+            var text = result.TryGetProperty("contents", out var c) ? c[0] : result.GetProperty("content")[0];
+            return JsonDocument.Parse(Str(text, "text")).RootElement.Clone();
+        }).ToList();
+    }
+
+    private static (string, object) Tool(string name, object arguments) => ("tools/call", new { name, arguments });
+    private static (string, object) Resource(string uri) => ("resources/read", new { uri = "renleno://" + uri });
+
+    [Fact]
+    public void CliOnline_FetchesThePolicy_VerdictFromTheCloudOnItsPayload_ThenMcpServesIt()
+    {
+        Lab.Require();
+        string work = NewDir(), name = "JobsCliVbs" + Path.GetFileName(work);
+        using (var k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(name, @"wscript.exe C:\Users\Public\upd.vbs");
+        using var proc = Sleeper();
+        try
+        {
+            var (code, _, stderr) = ProgramRunner.Run("--cli --accept-privacy", workDir: work);
+            Assert.True(code == 0, stderr);
+            Assert.Equal(Str(Json(Path.Combine(Lab.Data, "policy.json")), "fuente"), Str(Json(Path.Combine(work, "rules-cache-dotnet.json")), "Fuente"));
+            var report = Json(Path.Combine(work, "renleno-report.json"));
+            Assert.False(report.GetProperty("telemetryPayload").GetProperty("OfflineMode").GetBoolean());
+            var verdict = report.GetProperty("verdict");
+            Assert.Equal("nube-laboratorio-heuristico", Str(verdict, "Motor"));
+            var run = verdict.GetProperty("Hallazgos").EnumerateArray().Single(h => Str(h, "Id") == "CLOUD-RUN-" + name);
+            Assert.Equal("T1547.001", Str(run, "MitreId"));
+
+            var r = Mcp(work, Resource("telemetry/latest"), Resource("network/connections"), Tool("inspect_process", new { pid = proc.Id }));
+            Assert.Equal(report.ToString(), r[0].ToString());
+            Assert.Equal(("192.168.77.10", "192.168.77.1"), (Str(r[1], "IpLocal"), Str(r[1], "Gateway")));
+            Assert.Equal(Process.GetCurrentProcess().Id, r[2].GetProperty("parentPid").GetInt32());
+            Assert.EndsWith("sleep 600", Str(r[2], "commandLine"));
+            Assert.Equal(Str(r[2], "path"), Str(r[2].GetProperty("audit"), "Ruta"));
+        }
+        finally
+        {
+            proc.Kill();
+            using var k = Registry.CurrentUser.CreateSubKey(RunKey);
+            k.DeleteValue(name, false);
+        }
+    }
+
+    [Fact]
+    public void Remediate_RemovePersistence_DeletesRunValueWithBackup_QuarantinesFile_KillsProcess()
+    {
+        Lab.Require();
+        string dir = NewDir(), exe = Path.Combine(dir, "evilupd.exe"), name = "JobsCli" + Path.GetFileName(dir);
+        File.WriteAllText(exe, "MZ actualizador falso");
+        using (var k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(name, $"\"{exe}\" --silent");
+        using var proc = Sleeper();
+
+        var (code, r) = Remediate(new RemediationPlan
+        {
+            Action = "remove_persistence", RegistryHive = "HKCU", RegistryKeyPath = RunKey, RegistryValueName = name,
+            FilePath = exe, ProcessId = proc.Id, Motivo = "jobs-cli " + name
+        });
+
+        Assert.Equal((0, 3), (code, r.Steps.Count));
+        Assert.True(r.Ok, r.Message);
+        Assert.True(proc.WaitForExit(5000));
+        using (var k = Registry.CurrentUser.OpenSubKey(RunKey)) Assert.True(k!.GetValue(name) == null && !File.Exists(exe));
+        Assert.Contains(QuarantineService.ListEntries(), e => e.RutaOriginal == exe && e.Motivo == "jobs-cli " + name);
+        string backups = Path.Combine(Lab.Home, ".local", "share", "CalveNia", "Quarantine", "reg-backups.json");
+        var backup = Json(backups).EnumerateArray().Single(b => Str(b, "Name") == name);
+        Assert.Equal(("HKCU", $"\"{exe}\" --silent"), (Str(backup, "Hive"), Str(backup, "Value")));
+    }
+
+    [Fact]
+    public void Remediate_QuarantineFileAndKillProcess()
+    {
+        Lab.Require();
+        string file = Path.Combine(NewDir(), "dropper.js");
+        File.WriteAllText(file, "new ActiveXObject('WScript.Shell').Run('calc');");
+        using var owner = Sleeper();
+        var (code, r) = Remediate(new RemediationPlan { Action = "quarantine_file", FilePath = file, ProcessId = owner.Id });
+        Assert.True(code == 0 && r.Ok, r.Message);
+        Assert.True(owner.WaitForExit(5000) && !File.Exists(file));
+        Assert.Contains(QuarantineService.ListEntries(), e => e.RutaOriginal == file);
+
+        using var target = Sleeper();
+        (code, r) = Remediate(new RemediationPlan { Action = "kill_process", ProcessId = target.Id });
+        Assert.Equal((0, $"Proceso PID {target.Id} terminado con privilegios de Administrador."), (code, r.Message));
+        Assert.True(target.WaitForExit(5000));
+    }
+
+    [Fact]
+    public void Remediate_BlockIpAndDisconnectWifi_ThroughTheCli()
+    {
+        Lab.Require();
+        const string ip = "192.168.77.21";
+        string radioPath = Path.Combine(Lab.Data, "radio.json"), radio = File.ReadAllText(radioPath);
+        try
+        {
+            var (code, r) = Remediate(new RemediationPlan { Action = "block_ip_firewall", TargetIp = " " + ip + " " });
+            Assert.True(code == 0 && r.Ok, r.Message);
+            Assert.Contains($"CalveNia_Block_{ip}_OUT", File.ReadAllText(Path.Combine(Lab.Log, "netsh-rules.log")));
+
+            Assert.Contains("\"connected\"", radio);
+            (code, r) = Remediate(new RemediationPlan { Action = "disconnect_wifi" });
+            Assert.True(code == 0 && r.Ok, r.Message);
+            Assert.Equal("disconnected", Str(Json(radioPath).GetProperty("interface"), "state"));
+        }
+        finally
+        {
+            File.WriteAllText(radioPath, radio);
+            foreach (var dir in new[] { "IN", "OUT" })
+                Process.Start("netsh", $"advfirewall firewall delete rule name=CalveNia_Block_{ip}_{dir}").WaitForExit();
+        }
+    }
+
+    [Fact]
+    public void Remediate_RefusesAnUnknownActionAndAMissingPlan_WithExitOne()
+    {
+        Lab.Require();
+        var (code, r) = Remediate(new RemediationPlan { Action = "format_disk" });
+        Assert.Equal((1, "Acción no reconocida: format_disk"), (code, r.Message));
+        Assert.Equal(1, ProgramRunner.Run("--remediate /no/existe/plan.json").ExitCode);
+    }
+
+    [Fact]
+    public void Window_RemediateFinding_RelaunchesWithRemediateAndReadsItsResult()
+    {
+        using var win = new WindowHarness();
+        win.Post(new { action = "auth_register", email = $"jobs-cli-{Guid.NewGuid():N}@mail.example", password = "Lab-remedia-1" });
+        Assert.True(win.WaitFor("auth_result").GetProperty("ok").GetBoolean());
+
+        string exe = Path.Combine(win.Home, "AppData-upd.exe");
+        File.WriteAllText(exe, "MZ persistencia de prueba");
+        using var proc = Sleeper();
+        win.Post(new { action = "remediate_finding", filePath = exe, pid = proc.Id, motivo = "jobs-cli ventana" });
+        // xdotool does not match the non-ASCII letters of Mono's window titles: an ASCII part of the title.
+        WindowHarness.Answer("Autorizaci");
+
+        var result = win.WaitFor("remediation_result");
+        Assert.True(result.GetProperty("ok").GetBoolean(), result.ToString());
+        Assert.Equal(2, result.GetProperty("steps").GetArrayLength());
+        Assert.True(proc.WaitForExit(5000) && !File.Exists(exe));
+        // The relaunched program shares the window's HOME: its vault, and no plan or result file left once read.
+        string appData = Path.Combine(win.Home, ".local", "share", "CalveNia");
+        var entry = Json(Path.Combine(appData, "Quarantine", "manifest.json"))[0];
+        Assert.Equal((exe, "jobs-cli ventana"), (Str(entry, "RutaOriginal"), Str(entry, "Motivo")));
+        Assert.Empty(Directory.GetFiles(appData, "remediate-*"));
+    }
+
+    [Fact]
+    public void Mcp_ToolsActOnTheHost_AndTheResourcesShowIt()
+    {
+        Lab.Require();
+        string dir = NewDir(), file = Path.Combine(dir, "payload.vbs"), site = Directory.CreateDirectory(Path.Combine(dir, "www")).FullName;
+        File.WriteAllText(file, "CreateObject(\"WScript.Shell\").Run \"calc\"");
+        File.WriteAllText(Path.Combine(site, "index.html"), "<p>Inicio</p>");
+        File.WriteAllText(Path.Combine(site, "up.php"), "<?php eval(base64_decode($_POST['x'])); ?>");
+        using var toSuspend = Sleeper();
+        using var toKill = Sleeper();
+        try
+        {
+            var r = Mcp(null,
+                Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = true }),
+                Resource("quarantine/list"),
+                Tool("quarantine_or_kill", new { action = "suspend", target = toSuspend.Id.ToString(), userConfirmed = true }),
+                Tool("quarantine_or_kill", new { action = "kill", target = toKill.Id.ToString(), userConfirmed = true }),
+                Tool("deploy_shirudo_shield", new { name = "Word sin consola", parentProcesses = new[] { "WINWORD.EXE" }, blockedChildren = new[] { "powershell.exe" }, ownerVerified = true }),
+                Resource("shirudo/shields"),
+                Tool("scan_target_path", new { path = site }));
+
+            Assert.False(File.Exists(file));
+            Assert.Contains(r[1].EnumerateArray(), e => Str(e, "Id") == Str(r[0].GetProperty("entry"), "Id") && Str(e, "RutaOriginal") == file);
+            Assert.True(r[2].GetProperty("success").GetBoolean() && r[3].GetProperty("success").GetBoolean());
+            Assert.Equal('T', File.ReadAllText($"/proc/{toSuspend.Id}/stat").Split(')')[1][1]);
+            Assert.True(toKill.WaitForExit(5000));
+            var shield = r[4].GetProperty("shield");
+            Assert.Equal("winword.exe", shield.GetProperty("ProtectedParents")[0].GetString());
+            Assert.Contains(r[5].EnumerateArray(), s => Str(s, "Id") == Str(shield, "Id") && Str(s, "SignatureHmac") == Str(shield, "SignatureHmac"));
+            var finding = Assert.Single(r[6].GetProperty("findings").EnumerateArray());
+            Assert.Equal(("up.php", "CRITICAL", "1"), (Str(finding, "Archivo"), Str(finding, "Severidad"), Str(r[6], "suspiciousCount")));
+        }
+        finally { toSuspend.Kill(); }
+    }
+
+    [Fact]
+    public void Mcp_Guards_RefuseWithoutOwnerVerifiedOrUserConfirmed()
+    {
+        Lab.Require();
+        string dir = NewDir(), file = Path.Combine(dir, "keep.txt"), marker = Path.Combine(dir, "ps-ran.txt");
+        File.WriteAllText(file, "sigue aquí");
+        using var proc = Sleeper();
+        try
+        {
+            var r = Mcp(null,
+                Tool("deploy_shirudo_shield", new { name = "Sin owner", parentProcesses = new[] { "a.exe" }, blockedChildren = new[] { "b.exe" }, ownerVerified = false }),
+                Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x", ownerVerified = false }),
+                Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x" }),
+                Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = false }),
+                Tool("quarantine_or_kill", new { action = "kill", target = proc.Id.ToString() }),
+                Resource("shirudo/shields"));
+
+            Assert.All(r.Take(5), e => Assert.True(e.GetProperty("error").GetBoolean()));
+            Assert.All(r.Take(3), e => Assert.StartsWith("Salvaguarda Owner:", Str(e, "message")));
+            Assert.DoesNotContain(r[5].EnumerateArray(), s => Str(s, "Name") == "Sin owner");
+            Assert.True(!File.Exists(marker) && File.Exists(file) && !proc.HasExited);
+        }
+        finally { proc.Kill(); }
+    }
+}

@@ -34,6 +34,10 @@ internal sealed class WindowHarness : IDisposable
             Directory.CreateDirectory(Path.Combine(Home, folder));
         // The lab CA that Mono trusts lives in the lab user's config; each window shares it.
         CopyDirectory(Path.Combine(Lab.Home, ".config", ".mono"), Path.Combine(Home, ".config", ".mono"));
+        // A test process that set the clipboard owns it without serving it, and Mono's clipboard reads
+        // (the signed-in window's anti-ClipBanker guard) wait for an owner's answer forever: a live xclip takes it.
+        using (var xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard -i /dev/null") { UseShellExecute = false })!)
+            xclip.WaitForExit(5000);
         var psi = new ProcessStartInfo("mono", $"\"{ProgramRunner.ExePath}\" {args}")
         {
             UseShellExecute = false,

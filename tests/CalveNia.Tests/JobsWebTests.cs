@@ -19,6 +19,10 @@ public sealed class JobsWebLab : IDisposable
     {
         Lab.Require();
         string d = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calvenia-web")).FullName;
+        // The sites' names on the lab's hosts file, in a copy bound over it in this run's own mount namespace:
+        // another stubs/lab/run start rewrites the shared file.
+        File.WriteAllText($"{d}/hosts", File.ReadAllText("/etc/hosts") + "192.168.77.21 promo-bbva.top bbva-seguridad-mx.top tienda.lab\n");
+        Process.Start("mount", $"--bind {d}/hosts /etc/hosts")!.WaitForExit();
         Process.Start("bash", $"-c \"openssl req -newkey rsa:2048 -nodes -subj /CN=tienda.lab -keyout {d}/key.pem -out {d}/req.csr && openssl x509 -req -in {d}/req.csr " +
             $"-CA {Lab.Dir}/ca/ca.crt -CAkey {Lab.Dir}/ca/ca.key -set_serial {Environment.TickCount & 0xffffff} -extfile <(echo subjectAltName=DNS:tienda.lab) -out {d}/cert.pem\" 2>/dev/null")!.WaitForExit();
         _web = Process.Start(new ProcessStartInfo(Path.Combine(Lab.Repo, "stubs/lab/lan"), $"python3 {Lab.Repo}/tests/CalveNia.Tests/labweb.py 192.168.77.21 {d}/cert.pem {d}/key.pem") { UseShellExecute = false })!;
@@ -34,12 +38,6 @@ public sealed class JobsWebLab : IDisposable
         });
     }
 
-    /// <summary>The sites' names in the lab's hosts file, which stubs/lab/run rewrites on each start.</summary>
-    public static void Names()
-    {
-        if (!File.ReadAllText("/etc/hosts").Contains(" tienda.lab"))
-            File.AppendAllText("/etc/hosts", "192.168.77.21 promo-bbva.top bbva-seguridad-mx.top tienda.lab\n");
-    }
 
     public void Dispose()
     {
@@ -67,7 +65,6 @@ public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
     [Fact]
     public async Task PhishingLink_FollowsTheRedirectToTheLookAlikeBankLogin_AtMostEightHops()
     {
-        JobsWebLab.Names();
         var data = Send("phishing_link_result", new { action = "inspect_phishing_link", url = "http://promo-bbva.top/?id=4471" }).GetProperty("data");
         Assert.Equal(["http://promo-bbva.top/?id=4471", "http://bbva-seguridad-mx.top/acceso"], Texts(data, "redirectChain"));
         Assert.Equal(("PELIGROSO", "100"), (V(data, "verdict"), V(data, "riskScore")));
@@ -98,7 +95,6 @@ public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
     [Fact]
     public async Task WebsiteAudit_BehindThePaidGate_FindsTheShopsMissingHeaders()
     {
-        JobsWebLab.Names();
         Assert.Equal("Analizador de Sitios Web", V(Send("paid_plan_required", new { action = "audit_website", url = "tienda.lab" }), "feature"));
 
         var report = await WebSiteAuditorService.AuditWebsiteAsync("tienda.lab");

@@ -111,32 +111,32 @@ public static class ProcessSocketMapper
     }
 
     /// <summary>
-    /// Local ports of the IPv4 TCP rows in LISTEN state, loopback included, sorted and distinct.
-    /// (Mono's IPGlobalProperties.GetActiveTcpListeners returns every row, TIME_WAIT too.)
+    /// Local endpoints of the IPv4 TCP rows in LISTEN state, loopback included, distinct and sorted
+    /// by port. (Mono's IPGlobalProperties.GetActiveTcpListeners returns every row, TIME_WAIT too.)
     /// </summary>
-    public static List<int> ListeningTcpPorts()
+    public static List<IPEndPoint> ListeningTcpEndpoints()
     {
-        var ports = new SortedSet<int>();
+        var endpoints = new List<IPEndPoint>();
         int bufferSize = 0;
         GetExtendedTcpTable(IntPtr.Zero, ref bufferSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL);
-        if (bufferSize <= 0) return new List<int>();
+        if (bufferSize <= 0) return endpoints;
         IntPtr tablePtr = Marshal.AllocHGlobal(bufferSize);
         try
         {
-            if (GetExtendedTcpTable(tablePtr, ref bufferSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL) != 0) return new List<int>();
+            if (GetExtendedTcpTable(tablePtr, ref bufferSize, false, AF_INET, TCP_TABLE_OWNER_PID_ALL) != 0) return endpoints;
             int rowCount = Marshal.ReadInt32(tablePtr);
             int rowSize = Marshal.SizeOf<MIB_TCPROW_OWNER_PID>();
             for (int i = 0; i < rowCount; i++)
             {
                 var row = Marshal.PtrToStructure<MIB_TCPROW_OWNER_PID>(IntPtr.Add(tablePtr, 4 + i * rowSize));
-                if (MapTcpState(row.state) == "LISTEN") ports.Add((row.localPort1 << 8) + row.localPort2);
+                if (MapTcpState(row.state) == "LISTEN") endpoints.Add(new IPEndPoint(new IPAddress(row.localAddr), (row.localPort1 << 8) + row.localPort2));
             }
         }
         finally
         {
             Marshal.FreeHGlobal(tablePtr);
         }
-        return ports.ToList();
+        return endpoints.Distinct().OrderBy(e => e.Port).ToList();
     }
 
     private static List<ProcessSocketBinding> ReadTcpv4WithPid()

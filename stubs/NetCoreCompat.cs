@@ -72,7 +72,7 @@ namespace CalveNia
         {
             public static void ExtractToDirectory(string sourceArchiveFileName, string destinationDirectoryName, bool overwriteFiles)
             {
-                string root = Path.GetFullPath(destinationDirectoryName);
+                string root = Path.GetFullPath(destinationDirectoryName).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 using var archive = ZipFile.OpenRead(sourceArchiveFileName);
                 foreach (var entry in archive.Entries)
                 {

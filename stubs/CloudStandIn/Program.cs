@@ -1,4 +1,4 @@
-// Stand-in for the cloud services CalveNia calls (PLAN section 5), one process routed by Host header:
+// Stand-in for the cloud services CalveNia calls, one process routed by Host header:
 //   functions.example, sentinel-cloud.example  /escanerPolicyWebhook  GET policy, POST telemetry -> verdict (Analyst.cs)
 //   functions.example  /escanerChatWebhook  chat answer (Analyst.cs); {type:"perfil_plan"}: billing (Identity.cs)
 //   identitytoolkit.googleapis.com /v1/accounts:*, securetoken.googleapis.com /v1/token  Firebase sign-in (Identity.cs)

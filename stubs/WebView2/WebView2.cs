@@ -57,12 +57,10 @@ namespace Microsoft.Web.WebView2.Core
 {
     public sealed class CoreWebView2Environment
     {
-        public string? UserDataFolder { get; private set; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string? userDataFolder, object? options)
         {
             if (!string.IsNullOrWhiteSpace(userDataFolder)) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -82,8 +80,6 @@ namespace Microsoft.Web.WebView2.Core
             _message = message;
             _isString = isString;
         }
-
-        public string WebMessageAsJson => _isString ? System.Text.Json.JsonSerializer.Serialize(_message) : _message;
 
         /// <summary>As WebView2: throws when the page posted something other than a string.</summary>
         public string TryGetWebMessageAsString() =>

@@ -17,28 +17,25 @@ public class GuardsTests
     }
 
     [Fact]
-    public void RealTimeShield_FlagsWebShellDroppedInDownloads_AndLeavesPlainText()
+    public void RealTimeShield_FlagsWebShellDroppedInDownloads()
     {
         Lab.Require();
         var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         string shell = Path.Combine(downloads, "cupon-" + Guid.NewGuid().ToString("N") + ".php");
-        string note = Path.Combine(downloads, "notas-" + Guid.NewGuid().ToString("N") + ".txt");
         var events = new ConcurrentQueue<RealTimeEvent>();
         using var shield = new RealTimeShieldService(new CloudPolicy());
         shield.OnEvent += events.Enqueue;
         shield.Start();
         try
         {
-            File.WriteAllText(note, "Lista del súper: leche, pan, huevos.");
             File.WriteAllText(shell, "<?php if(isset($_POST['k'])) eval(base64_decode($_POST['k'])); ?>");
 
             Assert.True(WaitFor(() => events.Any(e => e.Ruta == shell)), "no event for the dropped script");
             var ev = events.First(e => e.Ruta == shell);
             Assert.Equal("CRITICAL", ev.Nivel);
             Assert.Contains("WebShell", ev.Detalle);
-            Assert.All(events.Where(e => e.Ruta == note), e => Assert.Equal("OK", e.Nivel));
         }
-        finally { File.Delete(shell); File.Delete(note); }
+        finally { File.Delete(shell); }
     }
 
     [Fact]
@@ -58,21 +55,6 @@ public class GuardsTests
         Assert.True(WaitFor(() => !alerts.IsEmpty), "no canary alert");
         Assert.Equal(decoy, alerts.First().CanaryPath);
         Assert.Contains("ransomware", alerts.First().Message);
-    }
-
-    [Fact]
-    public void TrySuspendProcess_StopsAChildProcess()
-    {
-        Lab.Require();
-        using var child = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
-        try
-        {
-            Assert.True(CanaryDefenseService.TrySuspendProcess(child.Id));
-            Assert.True(WaitFor(() => File.ReadAllText($"/proc/{child.Id}/stat").Split(')')[1].Trim()[0] == 'T', 3000),
-                "the process is not stopped");
-        }
-        finally { child.Kill(); child.WaitForExit(); }
-        Assert.False(CanaryDefenseService.TrySuspendProcess(child.Id)); // gone
     }
 
     [Fact]

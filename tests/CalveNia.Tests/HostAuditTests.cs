@@ -15,20 +15,13 @@ public class HostAuditTests
     private const string WebcamApp = @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\webcam\NonPackaged\C:#CalveNiaTest#cam.exe";
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
-    private static string NewDir()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "calvenia-hostaudit-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     private static string Sha256Of(string path) => BitConverter.ToString(SHA256.Create().ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
 
     [Fact]
     public void CliOffline_ReportReflectsRegistryAndDisk_ScoreFollowsRule()
     {
         Lab.Require();
-        string work = NewDir();
+        string work = Lab.NewDir();
         // A copy of sleep running from the temporary folder: a suspicious process and an audited binary.
         string sleeper = Path.Combine(work, "updater");
         File.Copy("/bin/sleep", sleeper);
@@ -97,7 +90,7 @@ public class HostAuditTests
     public void CliWithoutConsent_NoAnswer_ExitsOneWithoutReport()
     {
         Lab.Require();
-        string work = NewDir();
+        string work = Lab.NewDir();
         var (code, stdout, _) = ProgramRunner.Run("--cli --output r.json", stdin: null, workDir: work);
         Assert.Equal(1, code);
         Assert.Contains("AVISO DE PRIVACIDAD", stdout);
@@ -108,7 +101,7 @@ public class HostAuditTests
     [Fact]
     public void AnalyzeBinary_FlagsBlockedHashAndPackedStrings_NotPlainText()
     {
-        string dir = NewDir();
+        string dir = Lab.NewDir();
         string plain = Path.Combine(dir, "notas.txt");
         File.WriteAllText(plain, string.Concat(Enumerable.Repeat("Informe mensual de ventas de la oficina central.\n", 200)));
         var random = new byte[256 * 1024];

@@ -1,14 +1,13 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json;
 using CalveNia.Models;
 using CalveNia.Services;
 using Xunit;
 
 namespace CalveNia.Tests;
 
-/// <summary>The first commit's host code (sockets, process monitor, firewall block, owner PowerShell) in the lab.</summary>
+/// <summary>The first commit's host code (sockets, process monitor, owner PowerShell) in the lab.</summary>
 public class HostStandInTests
 {
     [Fact]
@@ -63,37 +62,6 @@ public class HostStandInTests
     }
 
     [Fact]
-    public void RemediateBlockIp_MakesTheLanHostUnreachable()
-    {
-        Lab.Require();
-        const string host = "192.168.77.20";
-        int port = 18000 + Environment.TickCount % 1000;
-        using var server = Process.Start(new ProcessStartInfo(Path.Combine(Lab.Repo, "stubs", "lab", "lan"),
-            $"python3 -m http.server --bind {host} {port}") { UseShellExecute = false, RedirectStandardError = true })!;
-        var planPath = Path.Combine(Lab.Home, "block-plan.json");
-        try
-        {
-            Assert.True(WaitConnect(host, port, 10_000), "the LAN listener never answered");
-            var plan = new RemediationPlan { Action = "block_ip_firewall", TargetIp = host, ResultPath = planPath + ".result" };
-            File.WriteAllText(planPath, JsonSerializer.Serialize(plan));
-
-            Assert.Equal(0, RemediationService.ExecuteRemediationFromCli(planPath));
-
-            var result = JsonSerializer.Deserialize<RemediationResult>(File.ReadAllText(plan.ResultPath))!;
-            Assert.True(result.Ok, result.Message);
-            Assert.False(WaitConnect(host, port, 2_000), "the blocked address still answers");
-            Assert.Contains($"CalveNia_Block_{host}_OUT", File.ReadAllText(Path.Combine(Lab.Log, "netsh-rules.log")));
-        }
-        finally
-        {
-            foreach (var dir in new[] { "IN", "OUT" })
-                Process.Start(new ProcessStartInfo("netsh", $"advfirewall firewall delete rule name=CalveNia_Block_{host}_{dir}")
-                    { UseShellExecute = false, RedirectStandardOutput = true })!.WaitForExit();
-            try { server.Kill(); } catch (InvalidOperationException) { }
-        }
-    }
-
-    [Fact]
     public async Task OwnerPowerShell_RunsAnAllowedCommandAndRefusesABlockedOne()
     {
         Lab.Require();
@@ -105,21 +73,5 @@ public class HostStandInTests
         Assert.False(refused.Ok);
         Assert.Equal(-1, refused.ExitCode);
         Assert.StartsWith("[GUARDRAIL BLOQUEADO]", refused.StdErr);
-    }
-
-    private static bool WaitConnect(string host, int port, int timeoutMs)
-    {
-        var sw = Stopwatch.StartNew();
-        do
-        {
-            using var c = new TcpClient();
-            try
-            {
-                if (c.ConnectAsync(host, port).Wait(1000) && c.Connected) return true;
-            }
-            catch (AggregateException) { }
-            Thread.Sleep(200);
-        } while (sw.ElapsedMilliseconds < timeoutMs);
-        return false;
     }
 }

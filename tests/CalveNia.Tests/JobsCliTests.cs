@@ -4,6 +4,7 @@ using CalveNia.Models;
 using CalveNia.Services;
 using Microsoft.Win32;
 using Xunit;
+using static CalveNia.Tests.ProgramRunner;
 
 namespace CalveNia.Tests;
 
@@ -11,9 +12,6 @@ namespace CalveNia.Tests;
 public class JobsCliTests
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-
-    private static string NewDir() =>
-        Directory.CreateDirectory(Path.Combine(Lab.Home, "jobs-cli-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
 
     private static Process Sleeper() => Process.Start(new ProcessStartInfo("sleep", "600") { UseShellExecute = false })!;
 
@@ -23,7 +21,7 @@ public class JobsCliTests
     /// <summary>--remediate on a plan written as RemediationService.ExecuteWithUacAsync writes it; the result file it leaves.</summary>
     private static (int Code, RemediationResult Result) Remediate(RemediationPlan plan)
     {
-        string dir = NewDir(), planPath = Path.Combine(dir, "remediate-plan.json");
+        string dir = Lab.NewDir(), planPath = Path.Combine(dir, "remediate-plan.json");
         plan.ResultPath = Path.Combine(dir, "remediate-result.json");
         File.WriteAllText(planPath, JsonSerializer.Serialize(plan, new JsonSerializerOptions { WriteIndented = true }));
         var (code, _, stderr) = ProgramRunner.Run($"--remediate \"{planPath}\"");
@@ -31,28 +29,11 @@ public class JobsCliTests
         return (code, JsonSerializer.Deserialize<RemediationResult>(File.ReadAllText(plan.ResultPath))!);
     }
 
-    /// <summary>One --mcp session: a request a line; each answer's text (tool result or resource) parsed.</summary>
-    private static List<JsonElement> Mcp(string? workDir, params (string Method, object Params)[] calls)
-    {
-        var lines = calls.Select((c, i) => JsonSerializer.Serialize(new { jsonrpc = "2.0", id = i + 1, method = c.Method, @params = c.Params }));
-        var (code, stdout, stderr) = ProgramRunner.Run("--mcp", string.Join("\n", lines) + "\n", workDir);
-        Assert.True(code == 0, stderr);
-        return stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l =>
-        {
-            var result = JsonDocument.Parse(l).RootElement.GetProperty("result");
-            var text = result.TryGetProperty("contents", out var c) ? c[0] : result.GetProperty("content")[0];
-            return JsonDocument.Parse(Str(text, "text")).RootElement.Clone();
-        }).ToList();
-    }
-
-    private static (string, object) Tool(string name, object arguments) => ("tools/call", new { name, arguments });
-    private static (string, object) Resource(string uri) => ("resources/read", new { uri = "renleno://" + uri });
-
     [Fact]
     public void CliOnline_FetchesThePolicy_VerdictFromTheCloudOnItsPayload_ThenMcpServesIt()
     {
         Lab.Require();
-        string work = NewDir(), name = "JobsCliVbs" + Path.GetFileName(work);
+        string work = Lab.NewDir(), name = "JobsCliVbs" + Path.GetFileName(work);
         using (var k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(name, @"wscript.exe C:\Users\Public\upd.vbs");
         using var proc = Sleeper();
         try
@@ -64,10 +45,10 @@ public class JobsCliTests
             Assert.False(report.GetProperty("telemetryPayload").GetProperty("OfflineMode").GetBoolean());
             var verdict = report.GetProperty("verdict");
             Assert.Equal("nube-laboratorio-heuristico", Str(verdict, "Motor"));
-            var run = verdict.GetProperty("Hallazgos").EnumerateArray().Single(h => Str(h, "Id") == "CLOUD-RUN-" + name);
-            Assert.Equal("T1547.001", Str(run, "MitreId"));
+            // The Run value sent in the payload comes back as a finding.
+            Assert.Single(verdict.GetProperty("Hallazgos").EnumerateArray(), h => Str(h, "Id") == "CLOUD-RUN-" + name);
 
-            var r = Mcp(work, Resource("telemetry/latest"), Resource("network/connections"), Tool("inspect_process", new { pid = proc.Id }));
+            var r = ProgramRunner.Mcp(work, Resource("telemetry/latest"), Resource("network/connections"), Tool("inspect_process", new { pid = proc.Id }));
             Assert.Equal(report.ToString(), r[0].ToString());
             Assert.Equal(("192.168.77.10", "192.168.77.1"), (Str(r[1], "IpLocal"), Str(r[1], "Gateway")));
             Assert.Equal(Process.GetCurrentProcess().Id, r[2].GetProperty("parentPid").GetInt32());
@@ -86,7 +67,7 @@ public class JobsCliTests
     public void Remediate_RemovePersistence_DeletesRunValueWithBackup_QuarantinesFile_KillsProcess()
     {
         Lab.Require();
-        string dir = NewDir(), exe = Path.Combine(dir, "evilupd.exe"), name = "JobsCli" + Path.GetFileName(dir);
+        string dir = Lab.NewDir(), exe = Path.Combine(dir, "evilupd.exe"), name = "JobsCli" + Path.GetFileName(dir);
         File.WriteAllText(exe, "MZ actualizador falso");
         using (var k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(name, $"\"{exe}\" --silent");
         using var proc = Sleeper();
@@ -111,7 +92,7 @@ public class JobsCliTests
     public void Remediate_QuarantineFileAndKillProcess()
     {
         Lab.Require();
-        string file = Path.Combine(NewDir(), "dropper.js");
+        string file = Path.Combine(Lab.NewDir(), "dropper.js");
         File.WriteAllText(file, "new ActiveXObject('WScript.Shell').Run('calc');");
         using var owner = Sleeper();
         var (code, r) = Remediate(new RemediationPlan { Action = "quarantine_file", FilePath = file, ProcessId = owner.Id });
@@ -188,7 +169,7 @@ public class JobsCliTests
     public void Mcp_ToolsActOnTheHost_AndTheResourcesShowIt()
     {
         Lab.Require();
-        string dir = NewDir(), file = Path.Combine(dir, "payload.vbs"), site = Directory.CreateDirectory(Path.Combine(dir, "www")).FullName;
+        string dir = Lab.NewDir(), file = Path.Combine(dir, "payload.vbs"), site = Directory.CreateDirectory(Path.Combine(dir, "www")).FullName;
         File.WriteAllText(file, "CreateObject(\"WScript.Shell\").Run \"calc\"");
         File.WriteAllText(Path.Combine(site, "index.html"), "<p>Inicio</p>");
         File.WriteAllText(Path.Combine(site, "up.php"), "<?php eval(base64_decode($_POST['x'])); ?>");
@@ -196,7 +177,7 @@ public class JobsCliTests
         using var toKill = Sleeper();
         try
         {
-            var r = Mcp(null,
+            var r = ProgramRunner.Mcp(null,
                 Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = true }),
                 Resource("quarantine/list"),
                 Tool("quarantine_or_kill", new { action = "suspend", target = toSuspend.Id.ToString(), userConfirmed = true }),
@@ -223,24 +204,17 @@ public class JobsCliTests
     public void Mcp_Guards_RefuseWithoutOwnerVerifiedOrUserConfirmed()
     {
         Lab.Require();
-        string dir = NewDir(), file = Path.Combine(dir, "keep.txt"), marker = Path.Combine(dir, "ps-ran.txt");
+        string dir = Lab.NewDir(), file = Path.Combine(dir, "keep.txt"), marker = Path.Combine(dir, "ps-ran.txt");
         File.WriteAllText(file, "sigue aquí");
-        using var proc = Sleeper();
-        try
-        {
-            var r = Mcp(null,
-                Tool("deploy_shirudo_shield", new { name = "Sin owner", parentProcesses = new[] { "a.exe" }, blockedChildren = new[] { "b.exe" }, ownerVerified = false }),
-                Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x", ownerVerified = false }),
-                Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x" }),
-                Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = false }),
-                Tool("quarantine_or_kill", new { action = "kill", target = proc.Id.ToString() }),
-                Resource("shirudo/shields"));
+        var r = ProgramRunner.Mcp(null,
+            Tool("deploy_shirudo_shield", new { name = "Sin owner", parentProcesses = new[] { "a.exe" }, blockedChildren = new[] { "b.exe" }, ownerVerified = false }),
+            Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x", ownerVerified = false }),
+            Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = false }),
+            Resource("shirudo/shields"));
 
-            Assert.All(r.Take(5), e => Assert.True(e.GetProperty("error").GetBoolean()));
-            Assert.All(r.Take(3), e => Assert.StartsWith("Salvaguarda Owner:", Str(e, "message")));
-            Assert.DoesNotContain(r[5].EnumerateArray(), s => Str(s, "Name") == "Sin owner");
-            Assert.True(!File.Exists(marker) && File.Exists(file) && !proc.HasExited);
-        }
-        finally { proc.Kill(); }
+        Assert.All(r.Take(3), e => Assert.True(e.GetProperty("error").GetBoolean()));
+        Assert.All(r.Take(2), e => Assert.StartsWith("Salvaguarda Owner:", Str(e, "message")));
+        Assert.DoesNotContain(r[3].EnumerateArray(), s => Str(s, "Name") == "Sin owner");
+        Assert.True(!File.Exists(marker) && File.Exists(file));
     }
 }

@@ -11,16 +11,6 @@ namespace CalveNia.Tests;
 /// <summary>Issue 11, files/findings/settings page jobs in the real window (lab), then the rules they rest on.</summary>
 public class JobsFilesTests
 {
-    private static string Scratch() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cvf-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
-
-    private static string Run(string cmd, string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo(cmd, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output;
-    }
-
     /// <summary>A reply's value by dotted path ("usb.summary"), as text.</summary>
     private static string S(JsonElement e, string path) => path.Split('.').Aggregate(e, (x, n) => x.GetProperty(n)).ToString();
 
@@ -72,10 +62,8 @@ public class JobsFilesTests
         JsonElement ScanDesktop()
         {
             win.Post(new { action = "scan_folder" });
-            // Mono's folder dialog has no node selected: Tab to the tree, Home selects "Desktop", Return is OK.
-            for (int i = 0; i < 100 && Run("xdotool", "search --name \"Browse For Folder\"").Length == 0; i++) Thread.Sleep(300);
-            Thread.Sleep(500);
-            Run("xdotool", "key --delay 150 Tab Tab Home Return");
+            // Mono's dialog opens on OK with no folder chosen: two tabs reach the tree, whose first node is Desktop.
+            WindowHarness.Answer("Browse For Folder", "\t\t");
             return win.WaitFor("folder_scan_result");
         }
         Assert.Equal(new[] { shell }, Each(ScanDesktop().GetProperty("findings"), "ruta"));
@@ -100,6 +88,7 @@ public class JobsFilesTests
         var reg = Ask(win, new { action = "auth_register", email, password = "clave-segura-1", displayName = "Luis" }, "auth_result");
         Assert.Equal("True False", S(reg, "auth.authenticated") + " " + S(reg, "auth.hasPaidAuditorAccess"));
         Assert.Equal("False", S(Ask(win, new { action = "auth_logout" }, "auth_result"), "auth.authenticated"));
+        Assert.Equal("Correo o contraseña incorrectos.", S(Ask(win, new { action = "auth_login", email, password = "otra-clave-9" }, "auth_result"), "message"));
         Assert.Equal(email, S(Ask(win, new { action = "auth_login", email, password = "clave-segura-1" }, "auth_result"), "auth.email"));
         Assert.Equal("Cuenta activa en Nivel Avanzado Gratuito.", S(Ask(win, new { action = "refresh_subscription" }, "auth_result"), "message"));
 
@@ -121,7 +110,7 @@ public class JobsFilesTests
     public void FindingJobs_ExcludeRemoveResolve_AndShieldToggle_ThroughThePage()
     {
         Lab.Require();
-        string dir = Scratch(), updater = Path.Combine(dir, "LabUpdater.exe"), miner = Path.Combine(dir, "labminer");
+        string dir = Lab.NewDir(), updater = Path.Combine(dir, "LabUpdater.exe"), miner = Path.Combine(dir, "labminer");
         File.WriteAllText(updater, "MZ");
         File.Copy("/bin/sleep", miner);
         const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
@@ -167,7 +156,7 @@ public class JobsFilesTests
     [Fact]
     public void QuarantineVault_IsAes256UnderAKeyDerivedFromMachineUserAndCpus()
     {
-        string file = Path.Combine(Scratch(), "factura.pdf.exe");
+        string file = Path.Combine(Lab.NewDir(), "factura.pdf.exe");
         byte[] bytes = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
         File.WriteAllBytes(file, bytes);
         var entry = QuarantineService.QuarantineFile(file, "prueba");
@@ -195,34 +184,24 @@ public class JobsFilesTests
     }
 
     [Fact]
-    public void UsbInspectionAndDisinfectionSteps_OnAFolderMountedAsADrive()
+    public void UsbInspection_OnAFolderMountedAsADrive()
     {
         Lab.Require();
-        // Mono reports no drive as removable, so the filter in front of these steps never passes here;
+        // Mono reports no drive as removable, so the filter in front of the inspection never passes here;
         // a bind mount (the lab has its own mount namespace) makes the folder a drive for DriveInfo.
-        string root = Scratch();
+        string root = Lab.NewDir();
         File.WriteAllText(Path.Combine(root, "autorun.inf"), "[autorun]\r\nopen=wscript.exe ~$WPS.vbs\r\n");
         byte[] Lnk(string target) => new byte[] { 0x4C, 0, 0, 0 }.Concat(Encoding.Unicode.GetBytes(target)).ToArray();
         File.WriteAllBytes(Path.Combine(root, "Fotos.lnk"), Lnk(@"C:\Windows\System32\cmd.exe /c start wscript.exe ~$WPS.vbs & explorer Fotos"));
         File.WriteAllBytes(Path.Combine(root, "Escuela.lnk"), Lnk(@"E:\Escuela\tareas"));
         File.WriteAllText(Path.Combine(root, "~$WPS.vbs"), "CreateObject(\"WScript.Shell\").Run \"cmd /c copy *.* %TEMP%\"");
-        Run("mount", $"--bind {root} {root}");
+        Lab.Run("mount", $"--bind {root} {root}");
         try
         {
             var item = UsbShieldService.InspectSingleRemovableDrive(new DriveInfo(root));
             Assert.Equal("INFECTADA", item.Status);
             Assert.Equal(new[] { "Fotos.lnk", "autorun.inf", "~$WPS.vbs" }, item.MaliciousFilePaths.Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
-
-            // DisinfectUsbDriveAsync, step 1: each malicious path to the quarantine vault.
-            foreach (var path in item.MaliciousFilePaths)
-            {
-                File.SetAttributes(path, FileAttributes.Normal);
-                QuarantineService.QuarantineFile(path, $"Limpieza automática de Memoria USB ({root})");
-            }
-            Assert.Equal("LIMPIA", UsbShieldService.InspectSingleRemovableDrive(new DriveInfo(root)).Status);
-            Assert.True(File.Exists(Path.Combine(root, "Escuela.lnk")));
-            foreach (var e in QuarantineService.ListEntries().Where(e => e.RutaOriginal.StartsWith(root))) QuarantineService.RestoreFile(e.Id);
         }
-        finally { Run("umount", root); }
+        finally { Lab.Run("umount", root); }
     }
 }

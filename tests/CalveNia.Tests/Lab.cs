@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace CalveNia.Tests;
 
 /// <summary>The lab's folders (stubs/lab/run exports them). Tests that reach the network or processes call Require first.</summary>
@@ -10,6 +12,19 @@ internal static class Lab
     public static string Repo => Var("CALVENIA_REPO");
 
     public static void Require() => Var("CALVENIA_LAB_DATA");
+
+    /// <summary>A new scratch folder under the temporary folder.</summary>
+    public static string NewDir() =>
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calvenia-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+
+    /// <summary>Runs a command and returns its standard output.</summary>
+    public static string Run(string file, string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        string output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
 
     private static string Var(string name) =>
         Environment.GetEnvironmentVariable(name) is { Length: > 0 } v

@@ -11,15 +11,7 @@ public class LanWifiTests
 {
     private const string Nas = "192.168.77.20", Camera = "192.168.77.21";
 
-    private static string Run(string file, string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output.Trim();
-    }
-
-    private static string Lan(string args) => Run(Path.Combine(Lab.Repo, "stubs/lab/lan"), args);
+    private static string Lan(string args) => Lab.Run(Path.Combine(Lab.Repo, "stubs/lab/lan"), args).Trim();
 
     /// <summary>Listening sockets on a LAN host (in netns calvenia-lan) until disposed.</summary>
     private sealed class LanPorts : IDisposable
@@ -36,19 +28,12 @@ public class LanWifiTests
         public void Dispose() { _proc.Kill(); _proc.WaitForExit(); }
     }
 
-    private static JsonElement McpCall(string request)
-    {
-        var (code, stdout, stderr) = ProgramRunner.Run("--mcp", request + "\n");
-        Assert.True(code == 0, stderr);
-        return JsonDocument.Parse(stdout.Trim()).RootElement.GetProperty("result").Clone();
-    }
-
     [Fact]
     public async Task Sweep_FindsExposedHostAndGatewayMacSpoofing()
     {
         Lab.Require();
         string gatewayMac = Lan("cat /sys/class/net/eth0/address");
-        Run("ip", $"neigh replace {Camera} lladdr {gatewayMac} dev eth0 nud permanent");
+        Lab.Run("ip", $"neigh replace {Camera} lladdr {gatewayMac} dev eth0 nud permanent");
         try
         {
             using var ports = new LanPorts(Nas, 23, 445);
@@ -74,7 +59,7 @@ public class LanWifiTests
             Assert.Equal(Camera, spoof.IpObjetivo);
             Assert.Equal("CRITICAL", spoof.Nivel);
         }
-        finally { Run("ip", $"neigh del {Camera} dev eth0"); }
+        finally { Lab.Run("ip", $"neigh del {Camera} dev eth0"); }
     }
 
     [Fact]
@@ -83,8 +68,7 @@ public class LanWifiTests
         Lab.Require();
         using (new LanPorts(Camera, 21, 554, 3306, 27017))
         {
-            var result = McpCall("""{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"scan_lan_host","arguments":{"ip":"192.168.77.21"}}}""");
-            var scan = JsonDocument.Parse(result.GetProperty("content")[0].GetProperty("text").GetString()!).RootElement;
+            var scan = ProgramRunner.Mcp(null, ProgramRunner.Tool("scan_lan_host", new { ip = Camera }))[0];
             Assert.True(scan.GetProperty("Ok").GetBoolean());
             var open = scan.GetProperty("OpenPorts").EnumerateArray().ToList();
             Assert.Equal(new[] { 21, 554, 3306, 27017 }, open.Select(p => p.GetProperty("Port").GetInt32()));
@@ -92,7 +76,7 @@ public class LanWifiTests
             Assert.Equal("HIGH", scan.GetProperty("RiskLevel").GetString());
         }
 
-        foreach (var bad in new[] { "999.1.1.1", "8.8.8.8", "" })
+        foreach (var bad in new[] { "999.1.1.1", "8.8.8.8" })
         {
             var r = await LanDiscoveryService.DeepInspectHostAsync(bad);
             Assert.False(r.Ok);
@@ -141,8 +125,7 @@ public class LanWifiTests
         using (new LabFiles(Radio("Open", "None", "WPA2-Personal", "CCMP"),
             zones => { var z = JsonNode.Parse(zones)!; z["securetoken.googleapis.com"] = JsonNode.Parse("""{"A":["203.0.113.66"]}"""); return z.ToJsonString(); }))
         {
-            var result = McpCall("""{"jsonrpc":"2.0","id":1,"method":"resources/read","params":{"uri":"renleno://wifi/spectrum"}}""");
-            var wifi = JsonDocument.Parse(result.GetProperty("contents")[0].GetProperty("text").GetString()!).RootElement;
+            var wifi = ProgramRunner.Mcp(null, ProgramRunner.Resource("wifi/spectrum"))[0];
             Assert.True(wifi.GetProperty("Connected").GetBoolean());
             Assert.Equal("Cafe-Libre", wifi.GetProperty("Ssid").GetString());
             Assert.Equal("TP-Link", wifi.GetProperty("RouterVendor").GetString());

@@ -13,13 +13,6 @@ namespace CalveNia.Tests;
 /// </summary>
 public class LocalAuditorsTests
 {
-    private static string NewDir(string name)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), $"calvenia-{name}-{Guid.NewGuid():N}");
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     /// <summary>Runs the body against an event log folder of its own, inside the lab's (Mono reads MONO_EVENTLOG_TYPE on each call).</summary>
     private static async Task WithEventLog(Func<Task> body)
     {
@@ -87,7 +80,7 @@ public class LocalAuditorsTests
     [Fact]
     public async Task WebFolder_FindsCommittedEnvKeyDebugAndWebShell()
     {
-        string dir = NewDir("laragon");
+        string dir = Lab.NewDir();
         File.WriteAllText(Path.Combine(dir, "index.php"), "<?php require 'config.php'; echo 'Tienda'; ?>");
         File.WriteAllText(Path.Combine(dir, ".env"), "APP_NAME=Tienda\nAPP_DEBUG=true\nAPP_KEY=base64:bGFiLWtleS1mb3ItY2FsdmVuaWEtdGVzdHM=\n");
         File.WriteAllText(Path.Combine(dir, ".gitignore"), "vendor/\n");
@@ -111,7 +104,7 @@ public class LocalAuditorsTests
     [Fact]
     public async Task WebFolder_CleanSiteScores100()
     {
-        string dir = NewDir("static");
+        string dir = Lab.NewDir();
         File.WriteAllText(Path.Combine(dir, "index.html"), "<!doctype html><title>Hola</title><link rel=stylesheet href=site.css><h1>Hola</h1>");
         File.WriteAllText(Path.Combine(dir, "site.css"), "h1 { color: #333 }");
 
@@ -126,7 +119,7 @@ public class LocalAuditorsTests
     [Fact]
     public async Task WebFolder_FindsOpenFirebaseRules()
     {
-        string dir = NewDir("firebase");
+        string dir = Lab.NewDir();
         File.WriteAllText(Path.Combine(dir, "firebase.json"), """{"hosting":{"public":"public"},"firestore":{"rules":"firestore.rules"}}""");
         File.WriteAllText(Path.Combine(dir, "firestore.rules"), "rules_version = '2';\nservice cloud.firestore {\n match /databases/{db}/documents {\n  match /{doc=**} { allow read, write: if true; }\n }\n}");
 

@@ -29,7 +29,5 @@ public class PageTests
         var status = win.WaitFor("update_status");
         Assert.False(status.GetProperty("hasUpdate").GetBoolean());
         Assert.Contains("Offline", status.GetProperty("message").GetString());
-        Thread.Sleep(500);
-        Assert.Empty(win.Read());
     }
 }

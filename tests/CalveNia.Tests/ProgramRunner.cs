@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Text.Json;
+using Xunit;
 
 namespace CalveNia.Tests;
 
@@ -36,4 +38,21 @@ internal static class ProgramRunner
         }
         return (proc.ExitCode, outTask.Result, errTask.Result);
     }
+
+    /// <summary>One --mcp session, a request a line; each answer's result, or the JSON its first text (tool result or resource) holds.</summary>
+    public static List<JsonElement> Mcp(string? workDir, params (string Method, object Params)[] calls)
+    {
+        var lines = calls.Select((c, i) => JsonSerializer.Serialize(new { jsonrpc = "2.0", id = i + 1, method = c.Method, @params = c.Params }));
+        var (code, stdout, stderr) = Run("--mcp", string.Join("\n", lines) + "\n", workDir);
+        Assert.True(code == 0, stderr);
+        return stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l =>
+        {
+            var result = JsonDocument.Parse(l).RootElement.GetProperty("result");
+            var text = result.TryGetProperty("contents", out var c) ? c[0] : result.TryGetProperty("content", out c) ? c[0] : default;
+            return text.ValueKind == JsonValueKind.Undefined ? result.Clone() : JsonDocument.Parse(text.GetProperty("text").GetString()!).RootElement.Clone();
+        }).ToList();
+    }
+
+    public static (string, object) Tool(string name, object arguments) => ("tools/call", new { name, arguments });
+    public static (string, object) Resource(string uri) => ("resources/read", new { uri = "renleno://" + uri });
 }

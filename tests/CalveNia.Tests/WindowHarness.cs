@@ -28,7 +28,7 @@ internal sealed class WindowHarness : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         _url = $"http://127.0.0.1:{port}/";
-        WorkDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calvenia-win-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+        WorkDir = Lab.NewDir();
         Home = Directory.CreateDirectory(Path.Combine(WorkDir, "home")).FullName;
         foreach (var folder in new[] { "Desktop", "Documents", "Downloads", "Pictures", ".local/share", ".config" })
             Directory.CreateDirectory(Path.Combine(Home, folder));
@@ -66,15 +66,6 @@ internal sealed class WindowHarness : IDisposable
     {
         using var c = new WebClient();
         c.UploadString(_url + "post", JsonSerializer.Serialize(message));
-    }
-
-    /// <summary>Messages the window sent that no earlier call returned.</summary>
-    public List<JsonElement> Read()
-    {
-        Fetch();
-        var list = _pending.ToList();
-        _pending.Clear();
-        return list;
     }
 
     /// <summary>Waits for the next message of that type; the messages before it are passed over.</summary>
@@ -126,13 +117,7 @@ internal sealed class WindowHarness : IDisposable
         throw new TimeoutException("No apareció el diálogo " + titlePart);
     }
 
-    private static string Xdotool(string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output;
-    }
+    private static string Xdotool(string args) => Lab.Run("xdotool", args);
 
     private static void CopyDirectory(string from, string to)
     {

@@ -950,7 +950,7 @@ public sealed class MainForm : Form
                         // Kills the whole process tree. Any exception here takes the elevated path
                         // below. That includes access denied and a PID that no longer exists,
                         // because GetProcessById throws for the latter.
-                        Process.GetProcessById(killPid).Kill(true);
+                        using (var victim = Process.GetProcessById(killPid)) victim.Kill(true);
                         SendToUi(new { type = "remediation_result", ok = true, message = $"Proceso PID {killPid} terminado correctamente." });
                     }
                     catch
@@ -1014,10 +1014,9 @@ public sealed class MainForm : Form
 
                 case "open_report":
                 {
-                    // Resolved against the current directory, the same way RunFullAuditAsync
-                    // writes the file. If the directory has changed since, the file is not found
-                    // and nothing opens.
-                    string reportPath = Path.GetFullPath("renleno-report.json");
+                    // The same path RunFullAuditAsync writes; before the first audit the file is
+                    // not found and nothing opens.
+                    string reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "renleno-report.json");
                     if (File.Exists(reportPath))
                         Process.Start(new ProcessStartInfo(reportPath) { UseShellExecute = true });
                     break;
@@ -1522,10 +1521,11 @@ public sealed class MainForm : Form
         // Filtrar hallazgos en lista blanca/exclusiones activas
         verdict.Hallazgos = (verdict.Hallazgos ?? []).Where(h => !RemediationService.IsExcluded(h.Titulo)).ToList();
 
-        // A relative path, so it resolves against the current working directory. open_report
-        // builds the same path. The report is overwritten on every audit and uses PascalCase
-        // names, unlike the camelCase JSON sent to the page.
-        string reportPath = "renleno-report.json";
+        // In LocalApplicationData\CalveNia, writable whatever the working directory (a start at
+        // sign-in runs in a system folder). open_report builds the same path. The report is
+        // overwritten on every audit and uses PascalCase names, unlike the camelCase JSON sent to the page.
+        string reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "renleno-report.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(reportPath)!);
         string json = JsonSerializer.Serialize(new { telemetry = _lastTelemetryContext, verdict }, new JsonSerializerOptions { WriteIndented = true });
         await File.WriteAllTextAsync(reportPath, json);
 

@@ -25,7 +25,7 @@ static class Program
         string? remediateId = GetArgValue(args, "--remediate");
         if (!string.IsNullOrWhiteSpace(remediateId))
         {
-            return RemediationService.ExecuteRemediationFromCli(remediateId);
+            return RemediationService.ExecuteRemediationFromCli(remediateId, GetArgValue(args, "--plan-sha256"));
         }
 
         bool cliMode = args.Contains("--cli", StringComparer.OrdinalIgnoreCase);

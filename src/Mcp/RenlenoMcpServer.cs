@@ -23,6 +23,7 @@ public static class RenlenoMcpServer
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
 
+            object? id = null;
             try
             {
                 using var doc = JsonDocument.Parse(line);
@@ -30,14 +31,14 @@ public static class RenlenoMcpServer
 
                 var method = root.TryGetProperty("method", out var m) ? m.GetString() : null;
                 if (!root.TryGetProperty("id", out var idElem)) continue;
-                var id = idElem.ValueKind == JsonValueKind.Number ? (object)idElem.GetInt64() : idElem.GetString();
+                id = idElem.ValueKind == JsonValueKind.Number ? (object)idElem.GetInt64() : idElem.GetString();
 
                 var response = await HandleRequestAsync(method ?? "", root, id);
                 await writer.WriteLineAsync(JsonSerializer.Serialize(response, JsonOpts));
             }
             catch (Exception ex)
             {
-                var error = new { jsonrpc = "2.0", id = (object?)null, error = new { code = -32603, message = ex.Message } };
+                var error = new { jsonrpc = "2.0", id, error = new { code = -32603, message = ex.Message } };
                 await writer.WriteLineAsync(JsonSerializer.Serialize(error, JsonOpts));
             }
         }
@@ -125,7 +126,7 @@ public static class RenlenoMcpServer
                         new
                         {
                             name = "deploy_shirudo_shield",
-                            description = "Crea y firma un escudo dinámico RenlenoShirudo para bloquear exploits en caliente sin reiniciar servicios. Exige ownerVerified=true.",
+                            description = "Crea y firma un escudo dinámico RenlenoShirudo para bloquear exploits en caliente sin reiniciar servicios. Exige ownerVerified=true y el PIN del propietario (ownerPin) o su contraseña de Windows en el diálogo del equipo.",
                             inputSchema = new
                             {
                                 type = "object",
@@ -135,7 +136,8 @@ public static class RenlenoMcpServer
                                     description = new { type = "string" },
                                     parentProcesses = new { type = "array", items = new { type = "string" } },
                                     blockedChildren = new { type = "array", items = new { type = "string" } },
-                                    ownerVerified = new { type = "boolean" }
+                                    ownerVerified = new { type = "boolean" },
+                                    ownerPin = new { type = "string" }
                                 },
                                 required = new[] { "name", "parentProcesses", "blockedChildren", "ownerVerified" }
                             }
@@ -143,7 +145,7 @@ public static class RenlenoMcpServer
                         new
                         {
                             name = "run_owner_powershell",
-                            description = "Ejecuta un comando defensivo en la Consola PowerShell Gobernada de RENLENO tras pasar guardrails. Exige ownerVerified=true.",
+                            description = "Ejecuta un comando defensivo en la Consola PowerShell Gobernada de RENLENO tras pasar guardrails. Exige ownerVerified=true y el PIN del propietario (ownerPin) o su contraseña de Windows en el diálogo del equipo.",
                             inputSchema = new
                             {
                                 type = "object",
@@ -151,7 +153,8 @@ public static class RenlenoMcpServer
                                 {
                                     command = new { type = "string" },
                                     elevateUac = new { type = "boolean" },
-                                    ownerVerified = new { type = "boolean" }
+                                    ownerVerified = new { type = "boolean" },
+                                    ownerPin = new { type = "string" }
                                 },
                                 required = new[] { "command", "ownerVerified" }
                             }
@@ -277,6 +280,8 @@ public static class RenlenoMcpServer
                 if (!(args.TryGetProperty("ownerVerified", out var oVer) && oVer.GetBoolean()))
                     return new { error = true, message = "Salvaguarda Owner: se requiere autorización explícita del propietario (PIN o Contraseña de Windows, ownerVerified: true) para desplegar escudos en tiempo de ejecución." };
                 var shieldName = args.GetProperty("name").GetString() ?? "Escudo IA";
+                var (shieldOwnerOk, shieldOwnerMsg) = VerifyOwner(args, $"Firmar y desplegar nuevo escudo RenlenoShirudo: {shieldName}");
+                if (!shieldOwnerOk) return new { error = true, message = "Salvaguarda Owner: " + shieldOwnerMsg };
                 var shieldDesc = args.TryGetProperty("description", out var sc) ? sc.GetString() ?? "" : "";
                 var parentChain = args.GetProperty("parentProcesses").EnumerateArray().Select(e => e.GetString() ?? "").ToList();
                 var blockedChild = args.GetProperty("blockedChildren").EnumerateArray().Select(e => e.GetString() ?? "").ToList();
@@ -287,6 +292,8 @@ public static class RenlenoMcpServer
                 if (!(args.TryGetProperty("ownerVerified", out var oPs) && oPs.GetBoolean()))
                     return new { error = true, message = "Salvaguarda Owner: se requiere PIN del propietario o Contraseña de Windows (ownerVerified: true) antes de ejecutar comandos PowerShell." };
                 var psCmd = args.GetProperty("command").GetString() ?? "";
+                var (psOwnerOk, psOwnerMsg) = VerifyOwner(args, $"PowerShell: {(psCmd.Length > 90 ? psCmd[..90] + "..." : psCmd)}");
+                if (!psOwnerOk) return new { error = true, message = "Salvaguarda Owner: " + psOwnerMsg };
                 bool elevate = args.TryGetProperty("elevateUac", out var el) && el.GetBoolean();
                 var psRes = await RenlenoPowerShellService.ExecuteVerifiedCommandAsync(psCmd, elevate, "MCP-OwnerVerified");
                 return psRes;
@@ -304,7 +311,7 @@ public static class RenlenoMcpServer
                 }
                 else if (action == "kill" && int.TryParse(target, out int killPid))
                 {
-                    System.Diagnostics.Process.GetProcessById(killPid).Kill(true);
+                    using (var killProc = System.Diagnostics.Process.GetProcessById(killPid)) killProc.Kill(true);
                     return new { success = true, action, pid = killPid };
                 }
                 else if (action == "suspend" && int.TryParse(target, out int suspPid))
@@ -318,6 +325,15 @@ public static class RenlenoMcpServer
                 return new { error = "Herramienta desconocida: " + name };
         }
     }
+
+    /// <summary>
+    /// ownerVerified solo declara lo que pide el cliente: el propietario se verifica aquí con su PIN
+    /// (ownerPin) o, sin él, con su contraseña de Windows en el diálogo de credenciales del equipo.
+    /// </summary>
+    private static (bool Ok, string Message) VerifyOwner(JsonElement args, string reason) =>
+        args.TryGetProperty("ownerPin", out var pin)
+            ? OwnerSecurityService.VerifyPin(pin.GetString() ?? "")
+            : OwnerSecurityService.VerifyWindowsCredentialsInteractive(IntPtr.Zero, reason);
 
     private static readonly JsonSerializerOptions JsonOpts = new()
     {

@@ -214,6 +214,10 @@ public static class AutoUpdateService
                 return (false, "URL de actualización rechazada: origen no autorizado.", null);
             }
 
+            // The version names the zip and the staging folder, so it must stay a plain name inside UpdatesDir.
+            if (Path.GetFileName(manifest.Version) != manifest.Version)
+                return (false, "Versión de actualización rechazada: no es un nombre de versión válido.", null);
+
             Directory.CreateDirectory(UpdatesDir);
             var zipPath = Path.Combine(UpdatesDir, "CalveNia-" + manifest.Version + ".zip");
             var stageDir = Path.Combine(UpdatesDir, "staged-" + manifest.Version);
@@ -256,6 +260,7 @@ public static class AutoUpdateService
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(fs));
                 if (!FixedEqualsHex(hash, manifest.ZipSha256))
                 {
+                    fs.Dispose();
                     TryDeleteFile(zipPath);
                     return (false, "Fallo de seguridad: el hash SHA-256 del paquete descargado no coincide con el manifiesto oficial.", null);
                 }
@@ -276,6 +281,7 @@ public static class AutoUpdateService
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(fs));
                 if (!FixedEqualsHex(hash, manifest.ExeSha256))
                 {
+                    fs.Dispose();
                     Directory.Delete(stageDir, true);
                     return (false, "Fallo de seguridad: el hash SHA-256 de CalveNia.exe fue alterado.", null);
                 }
@@ -286,11 +292,10 @@ public static class AutoUpdateService
             try
             {
                 using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(stagedExe));
-                var expected = string.IsNullOrWhiteSpace(manifest.CertThumbprint) ? OfficialThumbprint : manifest.CertThumbprint!;
-                var thumbprintOk = cert.Thumbprint.Equals(expected, StringComparison.OrdinalIgnoreCase);
+                var thumbprintOk = cert.Thumbprint.Equals(OfficialThumbprint, StringComparison.OrdinalIgnoreCase);
                 var subjectOk = cert.Subject.Contains("NorreRo", StringComparison.OrdinalIgnoreCase)
-                    && ChainBuilds(cert);
-                if (!thumbprintOk && !subjectOk)
+                    && ChainBuilds(cert) && ScanCacheService.VerifyFileSignature(stagedExe);
+                if (!thumbprintOk || !subjectOk)
                 {
                     Directory.Delete(stageDir, true);
                     return (false, "Certificado digital desconocido (" + cert.Subject + "). Actualización bloqueada.", null);

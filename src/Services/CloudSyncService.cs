@@ -57,9 +57,9 @@ namespace CalveNia.Services {
                         var parsed = JsonSerializer.Deserialize<CloudPolicyResponse>(body, JsonOpts);
                         if (parsed?.Politica != null) {
                             // The cache file name is relative, so it lands in the current working
-                            // directory. If this write throws, the fresh policy is dropped and the
-                            // catch sends execution on to the cache path below.
-                            await File.WriteAllTextAsync(RulesCacheFile, JsonSerializer.Serialize(parsed.Politica, JsonOpts));
+                            // directory. A failed write leaves the cache as it was; the fresh
+                            // policy is still returned.
+                            try { await File.WriteAllTextAsync(RulesCacheFile, JsonSerializer.Serialize(parsed.Politica, JsonOpts)); } catch { }
                             return parsed.Politica;
                         }
                     }
@@ -173,10 +173,10 @@ namespace CalveNia.Services {
                             return (respuesta!, motor ?? "gemini");
                         }
                     }
+                    return ($"[Modo Trinchera Offline] El Chat Gemini no devolvió una respuesta utilizable (HTTP {(int)resp.StatusCode}). " +
+                            "Revisa los resultados locales en las pestañas Salud y Red Local.", "offline-fallback");
                 }
                 catch (Exception ex) {
-                    // Only exceptions take this path. A non-success status or a blank "respuesta"
-                    // falls through to the "offline" reply below even when offline was false.
                     return ($"[Modo Trinchera Offline] No se pudo contactar al Chat Gemini ({ex.Message}). " +
                             "Revisa los resultados locales en las pestañas Salud y Red Local.", "offline-fallback");
                 }

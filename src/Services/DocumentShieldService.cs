@@ -194,10 +194,11 @@ namespace CalveNia.Services {
                             report.StructuralIndicators.Add("Exploit Follina (CVE-2022-30190 / ms-msdt:) detectado en relaciones XML");
                             report.MitreIds.Add("T1203");
                         }
-                        else if (Regex.IsMatch(rels, @"TargetMode\s*=\s*""External""[^>]*http", RegexOptions.IgnoreCase)
+                        else if (Regex.IsMatch(rels, @"(?=[^<>]*TargetMode\s*=\s*""External"")[^<>]*\bTarget\s*=\s*""http", RegexOptions.IgnoreCase)
                                  && rels.Contains("attachedTemplate", StringComparison.OrdinalIgnoreCase)) {
                             // Both conditions must hold in the same .rels: an external http target
-                            // and an attachedTemplate relationship.
+                            // (TargetMode and Target in either order in one element) and an
+                            // attachedTemplate relationship.
                             report.HasExternalLinksOrExploits = true;
                             report.StructuralIndicators.Add("Inyección de plantilla remota externa (Remote Template Injection) en .rels");
                             report.MitreIds.Add("T1221");
@@ -214,9 +215,10 @@ namespace CalveNia.Services {
                     }
                 }
             }
-            catch {
-                // El archivo está corrupto o bloqueado. No inventamos veredicto,
-                // dejamos el resto de heurísticas (dominios/hash/patrones) hacer su trabajo.
+            catch (Exception ex) {
+                // El archivo está corrupto o bloqueado: queda como indicador, para que el resumen
+                // no dé por limpio un contenedor que no se revisó entero.
+                report.StructuralIndicators.Add("No se pudo revisar por completo el contenedor (dañado o bloqueado): " + ex.Message);
             }
         }
 

@@ -167,6 +167,8 @@ namespace CalveNia.Services
             }
             catch (Exception ex)
             {
+                // Not reached, so not verified: at least PRECAUCIÓN.
+                risk += 20;
                 report.Indicators.Add(new WebAuditFinding
                 {
                     Severity = "MEDIUM",
@@ -242,7 +244,9 @@ namespace CalveNia.Services
             var combinedContext = (host + " " + currentUri.AbsolutePath).ToLowerInvariant();
             foreach (var brand in ProtectedBrands)
             {
-                if (combinedContext.Contains(brand.Brand, StringComparison.OrdinalIgnoreCase))
+                // Short tokens (sat, cfe, dhl) count only as a word of their own, not inside another word.
+                if (brand.Brand.Length > 3 ? combinedContext.Contains(brand.Brand, StringComparison.OrdinalIgnoreCase)
+                    : Regex.IsMatch(combinedContext, $@"(?<![a-z0-9]){brand.Brand}(?![a-z0-9])"))
                 {
                     bool isOfficial = brand.DominiosOficiales.Any(od => host.Equals(od, StringComparison.OrdinalIgnoreCase) || host.EndsWith("." + od, StringComparison.OrdinalIgnoreCase));
                     if (!isOfficial)
@@ -299,7 +303,7 @@ namespace CalveNia.Services
             {
                 "PELIGROSO" => $"Peligro alto ({report.RiskScore}/100): el enlace termina en '{host}' y presenta señales claras de suplantación o descarga maliciosa.",
                 "PRECAUCIÓN" => $"Precaución ({report.RiskScore}/100): el enlace redirige a '{host}'. Verifica que reconozcas ese dominio antes de ingresar datos.",
-                _ => $"Destino verificado ('{host}'): pasó por {report.RedirectChain.Count} salto(s) con conexión HTTPS sin señales evidentes de suplantación."
+                _ => $"Destino verificado ('{host}'): pasó por {report.RedirectChain.Count - 1} salto(s) con conexión HTTPS sin señales evidentes de suplantación."
             };
 
             return report;
@@ -327,7 +331,12 @@ namespace CalveNia.Services
                 var dmarcRecords = await QueryDnsTxtRecordsAsync(http, "_dmarc." + domain);
                 rep.HasDmarc = dmarcRecords.Any(t => t.Contains("v=DMARC1", StringComparison.OrdinalIgnoreCase));
             }
-            catch { /* degradar silenciosamente sin dns */ }
+            catch (Exception ex)
+            {
+                rep.Ok = false;
+                rep.Summary = $"No fue posible consultar los registros SPF y DMARC de @{domain}: {ex.Message}";
+                return rep;
+            }
 
             rep.Ok = true;
             if (!rep.HasSpf || !rep.HasDmarc)

@@ -88,6 +88,7 @@ private ManagementEventWatcher? _wmiWatcher;
                 var current = new HashSet<int>();
                 foreach (var p in Process.GetProcesses())
                 {
+                    using var owned = p;
                     current.Add(p.Id);
                     if (_seenPids.Add(p.Id))
                     {
@@ -177,8 +178,10 @@ private ManagementEventWatcher? _wmiWatcher;
             // pid is an int, so only digits or a minus sign can reach the WQL text.
             var query = $"SELECT ExecutablePath, CommandLine, ParentProcessId FROM Win32_Process WHERE ProcessId = {pid}";
             using var searcher = new ManagementObjectSearcher(query);
-            foreach (ManagementObject mo in searcher.Get())
+            using var results = searcher.Get();
+            foreach (ManagementObject mo in results)
             {
+                using var row = mo;
                 var exe = Convert.ToString(mo["ExecutablePath"]) ?? "";
                 var cmd = Convert.ToString(mo["CommandLine"]) ?? "";
                 var ppid = Convert.ToInt32(mo["ParentProcessId"] ?? 0);

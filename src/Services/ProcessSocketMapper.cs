@@ -334,6 +334,11 @@ public static class QuarantineService
             throw new FileNotFoundException("El archivo seleccionado no existe.", sourcePath);
 
         Directory.CreateDirectory(VaultDir);
+        // Read before anything is moved: an unreadable manifest throws here, with the source in
+        // place, instead of being rewritten with this entry alone.
+        var list = File.Exists(ManifestPath)
+            ? System.Text.Json.JsonSerializer.Deserialize<List<QuarantineEntry>>(File.ReadAllText(ManifestPath), JsonOpts) ?? new()
+            : new List<QuarantineEntry>();
 
         // Format is "Q-", then a 14-digit UTC timestamp, then six upper-case hex characters from a
         // new GUID.
@@ -381,7 +386,6 @@ public static class QuarantineService
             CifradoAes256 = true
         };
 
-        var list = ListEntries();
         // Newest entries go first in the manifest.
         list.Insert(0, entry);
         SaveEntries(list);

@@ -81,8 +81,9 @@ public static class RemediationService
     {
         var list = GetExclusions();
         return list.Any(e =>
-            (!string.IsNullOrWhiteSpace(path) && !string.IsNullOrWhiteSpace(e.Path) && path.Contains(e.Path, StringComparison.OrdinalIgnoreCase)) ||
-            (!string.IsNullOrWhiteSpace(label) && !string.IsNullOrWhiteSpace(e.Label) && label.Contains(e.Label, StringComparison.OrdinalIgnoreCase)));
+            (!string.IsNullOrWhiteSpace(path) && !string.IsNullOrWhiteSpace(e.Path) && (path.Equals(e.Path, StringComparison.OrdinalIgnoreCase) ||
+                path.StartsWith(e.Path.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))) ||
+            (!string.IsNullOrWhiteSpace(label) && !string.IsNullOrWhiteSpace(e.Label) && label.Equals(e.Label, StringComparison.OrdinalIgnoreCase)));
     }
 
     public static (bool Valid, string Signer) VerifyDigitalSignature(string filePath)
@@ -93,7 +94,7 @@ public static class RemediationService
         try
         {
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
-            if (!HasValidCodeSigningChain(cert))
+            if (!HasValidCodeSigningChain(cert) || !ScanCacheService.VerifyFileSignature(filePath))
                 return (false, "Firma digital Authenticode no válida o no confiable");
 
             var simpleName = cert.GetNameInfo(X509NameType.SimpleName, false);
@@ -216,7 +217,8 @@ public static class RemediationService
         var planPath = Path.Combine(AppDataDir, $"remediate-plan-{token}.json");
         plan.ResultPath = Path.Combine(AppDataDir, $"remediate-result-{token}.json");
 
-        await File.WriteAllTextAsync(planPath, JsonSerializer.Serialize(plan, JsonOpts));
+        var planJson = JsonSerializer.Serialize(plan, JsonOpts);
+        await File.WriteAllTextAsync(planPath, planJson);
 
         try
         {
@@ -227,7 +229,8 @@ public static class RemediationService
             var psi = new ProcessStartInfo
             {
                 FileName = exe,
-                Arguments = $"--remediate \"{planPath}\"",
+                // The elevated process runs the plan only if the file still has this hash.
+                Arguments = $"--remediate \"{planPath}\" --plan-sha256 {Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(planJson)))}",
                 UseShellExecute = true,
                 Verb = "runas",
                 WindowStyle = ProcessWindowStyle.Hidden
@@ -267,18 +270,21 @@ public static class RemediationService
         }
     }
 
-    public static int ExecuteRemediationFromCli(string planPath)
+    public static int ExecuteRemediationFromCli(string planPath, string? planSha256 = null)
     {
         var result = new RemediationResult { Ok = false };
         RemediationPlan? plan = null;
+        int removed = 0;
 
         try
         {
             if (!File.Exists(planPath))
                 return 1;
 
-            var json = File.ReadAllText(planPath);
-            plan = JsonSerializer.Deserialize<RemediationPlan>(json, JsonOpts);
+            var planBytes = File.ReadAllBytes(planPath);
+            if (planSha256 != null && !Convert.ToHexString(SHA256.HashData(planBytes)).Equals(planSha256, StringComparison.OrdinalIgnoreCase))
+                return 1;
+            plan = JsonSerializer.Deserialize<RemediationPlan>(new StreamReader(new MemoryStream(planBytes)).ReadToEnd(), JsonOpts);
             if (plan is null)
                 return 1;
 
@@ -291,6 +297,7 @@ public static class RemediationService
                         {
                             Process.GetProcessById(plan.ProcessId.Value).Kill(entireProcessTree: true);
                             result.Steps.Add($"Proceso PID {plan.ProcessId} detenido.");
+                            removed++;
                         }
                         catch (Exception ex) { result.Steps.Add($"Aviso al detener PID {plan.ProcessId}: {ex.Message}"); }
                     }
@@ -298,6 +305,7 @@ public static class RemediationService
                     if (!string.IsNullOrWhiteSpace(plan.RegistryHive) && !string.IsNullOrWhiteSpace(plan.RegistryKeyPath) && !string.IsNullOrWhiteSpace(plan.RegistryValueName))
                     {
                         var success = BackupAndDeleteRegistryValue(plan.RegistryHive, plan.RegistryKeyPath, plan.RegistryValueName, plan.Motivo);
+                        if (success) removed++;
                         result.Steps.Add(success 
                             ? $"Clave de persistencia eliminada y respaldada: {plan.RegistryHive}\\{plan.RegistryKeyPath} -> {plan.RegistryValueName}" 
                             : $"La clave de registro '{plan.RegistryValueName}' ya no existía o no se pudo modificar.");
@@ -307,9 +315,10 @@ public static class RemediationService
                     {
                         QuarantineService.QuarantineFile(plan.FilePath, plan.Motivo);
                         result.Steps.Add($"Ejecutable movido a Cuarentena AES-256 (.gquar): {plan.FilePath}");
+                        removed++;
                     }
 
-                    result.Ok = result.Steps.Count > 0;
+                    result.Ok = removed > 0;
                     result.Message = result.Ok ? "Remediación completada con privilegios de Administrador. Se guardó respaldo de Rollback." : "No se encontraron elementos activos para eliminar.";
                     break;
 
@@ -426,7 +435,7 @@ public static class RemediationService
 
             File.WriteAllText(RegBackupsPath, JsonSerializer.Serialize(backupList, JsonOpts));
         }
-        catch { }
+        catch { return false; }
 
         key.DeleteValue(valueName, false);
         return true;

@@ -32,7 +32,7 @@ namespace CalveNia.Services
         private static readonly (string Pattern, string Reason)[] BlockedPatterns = new[]
         {
             ("format-volume|clear-disk|initialize-disk", "Operación destructiva de formateo de disco bloqueada."),
-            ("remove-item\\s+.*(-recurse|-r).*([a-z]:\\\\\\*|[a-z]:\\\\windows|[a-z]:\\\\users\\s*$)", "Borrado masivo recursivo de directorios críticos bloqueado."),
+            ("remove-item\\s+(?=.*(-recurse|-r))(?=.*([a-z]:\\\\\\*|[a-z]:\\\\windows|[a-z]:\\\\users\\s*$))", "Borrado masivo recursivo de directorios críticos bloqueado."),
             ("vssadmin\\s+delete\\s+shadows|wbadmin\\s+delete", "Eliminación de copias de sombra / respaldos bloqueada."),
             ("(invoke-webrequest|iwr|curl|wget).*\\|.*(invoke-expression|iex)", "Descarga y ejecución directa en memoria desde internet bloqueada."),
             ("set-mppreference\\s+.*-disablerealtimemonitoring\\s+\\$true", "Desactivación de Windows Defender bloqueada por seguridad."),
@@ -81,7 +81,7 @@ namespace CalveNia.Services
             // SYSTEM_CHANGE and, being in both lists, also suggests elevation.
             var isMutation = Regex.IsMatch(cmd, mutationPattern, RegexOptions.IgnoreCase);
 
-            var elevationPattern = @"\b(HKLM:|LocalMachine|New-NetFirewallRule|netsh\s+advfirewall|Stop-Service|Set-Service|icacls|System32|ProgramData)\b";
+            var elevationPattern = @"\b(HKLM(?=:)|LocalMachine|New-NetFirewallRule|netsh\s+advfirewall|Stop-Service|Set-Service|icacls|System32|ProgramData)\b";
             // Elevation is only suggested here. Whether to elevate is decided by the elevateUac
             // argument.
             var requiresElevation = Regex.IsMatch(cmd, elevationPattern, RegexOptions.IgnoreCase);
@@ -234,7 +234,18 @@ namespace CalveNia.Services
                 if (proc == null)
                     return new PowerShellExecutionResult { Ok = false, ExitCode = -1, Command = command, StdErr = "No se pudo iniciar PowerShell elevado.", AuthMethod = authMethod };
 
-                await proc.WaitForExitAsync();
+                using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(35));
+                try
+                {
+                    await proc.WaitForExitAsync(cts.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    try { proc.Kill(true); } catch { }
+                    TryDelete(outFile);
+                    TryDelete(errFile);
+                    return new PowerShellExecutionResult { Ok = false, ExitCode = -2, RanElevated = true, Command = command, StdErr = "Tiempo máximo de ejecución (35s) agotado.", AuthMethod = authMethod + " + UAC" };
+                }
 
                 // A missing file means nothing was written, so it is read as empty.
                 string stdout = File.Exists(outFile) ? (await File.ReadAllTextAsync(outFile)).Trim() : "";

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -101,10 +102,12 @@ public static class ScanCacheService
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
             var subject = cert.Subject ?? "";
 
-            if (!HasValidCodeSigningChain(cert))
+            if (!HasValidCodeSigningChain(cert) || !VerifyFileSignature(filePath))
                 return (false, subject);
 
-            var isTrusted = TrustedPublishers.Any(tp => subject.Contains(tp, StringComparison.OrdinalIgnoreCase));
+            // The signer's name (CN) must be a trusted publisher, not merely contain one.
+            var signerName = cert.GetNameInfo(X509NameType.SimpleName, false) ?? "";
+            var isTrusted = TrustedPublishers.Any(tp => signerName.Equals(tp, StringComparison.OrdinalIgnoreCase));
             if (isTrusted && DateTime.UtcNow <= cert.NotAfter.ToUniversalTime())
             {
                 return (true, subject);
@@ -116,6 +119,61 @@ public static class ScanCacheService
             return (false, null);
         }
     }
+
+    /// <summary>
+    /// WinVerifyTrust checks the file's Authenticode signature against the file's content: the
+    /// certificate that CreateFromSignedFile extracts is still there when the file was changed after signing.
+    /// </summary>
+    internal static bool VerifyFileSignature(string filePath)
+    {
+        var file = new WINTRUST_FILE_INFO { cbStruct = Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = filePath };
+        var filePtr = Marshal.AllocHGlobal(file.cbStruct);
+        try
+        {
+            Marshal.StructureToPtr(file, filePtr, false);
+            var data = new WINTRUST_DATA { cbStruct = Marshal.SizeOf<WINTRUST_DATA>(), dwUIChoice = WTD_UI_NONE, dwUnionChoice = WTD_CHOICE_FILE, pFile = filePtr };
+            return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WINTRUST_FILE_INFO>(filePtr);
+            Marshal.FreeHGlobal(filePtr);
+        }
+    }
+
+    private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+    private const int WTD_UI_NONE = 2;
+    private const int WTD_CHOICE_FILE = 1;
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WINTRUST_FILE_INFO
+    {
+        public int cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WINTRUST_DATA
+    {
+        public int cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public int dwUIChoice;
+        public int fdwRevocationChecks;
+        public int dwUnionChoice;
+        public IntPtr pFile;
+        public int dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public int dwProvFlags;
+        public int dwUIContext;
+        public IntPtr pSignatureSettings;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WINTRUST_DATA pWVTData);
 
     private static bool HasValidCodeSigningChain(X509Certificate2 cert)
     {

@@ -42,6 +42,8 @@ namespace CalveNia.Services
         private static readonly object SyncLock = new();
         private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
         private static List<ShirudoShieldRule>? _cachedRules;
+        private static readonly string KeyPath = Path.Combine(Path.GetDirectoryName(ShieldsPath)!, "shirudo-key.bin");
+        private static byte[]? _hmacKey;
 
         /// <summary>
         /// Returns the cached list itself, not a copy, so callers that add to it or modify its
@@ -178,7 +180,7 @@ namespace CalveNia.Services
                     // Suspension is attempted before the kill. Failures in either step are
                     // swallowed, and the hit is still counted and reported.
                     CanaryDefenseService.TrySuspendProcess(childPid);
-                    Process.GetProcessById(childPid).Kill(entireProcessTree: true);
+                    using (var victim = Process.GetProcessById(childPid)) victim.Kill(entireProcessTree: true);
                 }
                 catch { }
 
@@ -252,12 +254,29 @@ namespace CalveNia.Services
         }
 
         /// <summary>
-        /// The key is derived from the machine and user names. A rules file written under another
-        /// machine or account therefore fails verification and is replaced by the defaults.
+        /// The key is random, made on first use and kept protected for this Windows user (DPAPI)
+        /// beside the rules. A rules file written under another machine or account therefore fails
+        /// verification and is replaced by the defaults. The caller holds SyncLock.
         /// </summary>
+        private static byte[] HmacKey()
+        {
+            if (_hmacKey != null) return _hmacKey;
+            try
+            {
+                if (File.Exists(KeyPath))
+                    return _hmacKey = ProtectedData.Unprotect(File.ReadAllBytes(KeyPath), null, DataProtectionScope.CurrentUser);
+            }
+            catch (CryptographicException) { }
+            var key = new byte[32];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(key);
+            Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
+            File.WriteAllBytes(KeyPath, ProtectedData.Protect(key, null, DataProtectionScope.CurrentUser));
+            return _hmacKey = key;
+        }
+
         private static string ComputeSignature(ShirudoShieldRule r)
         {
-            var key = SHA256.HashData(Encoding.UTF8.GetBytes($"RENLENO-SHIRUDO-HMAC-V9|{Environment.MachineName}|{Environment.UserName}"));
+            var key = HmacKey();
             string payload = $"{r.Id}|{r.Name}|{string.Join(",", r.ProtectedParents)}|{string.Join(",", r.BlockedChildren)}|{r.BlockedCmdSubstring}|{r.Enabled}|{r.HitsBlocked}";
             using var hmac = new HMACSHA256(key);
             byte[] sig = hmac.ComputeHash(Encoding.UTF8.GetBytes(payload));

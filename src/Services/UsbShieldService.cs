@@ -59,6 +59,7 @@ namespace CalveNia.Services
         /// check. It is replaced as a whole, never edited in place.
         /// </summary>
         private HashSet<string> _knownRemovableDrives = new(StringComparer.OrdinalIgnoreCase);
+        private int _checking;
 
         public UsbShieldService()
         {
@@ -70,7 +71,9 @@ namespace CalveNia.Services
             _driveWatchTimer = new Timer(3500) { AutoReset = true };
             _driveWatchTimer.Elapsed += (_, _) =>
             {
-                CheckForNewRemovableDrives();
+                // A tick that comes while the previous inspection still runs is skipped, so a drive is inspected once.
+                if (Interlocked.Exchange(ref _checking, 1) == 1) return;
+                try { CheckForNewRemovableDrives(); } finally { _checking = 0; }
             };
         }
 

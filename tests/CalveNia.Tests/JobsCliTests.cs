@@ -132,12 +132,29 @@ public class JobsCliTests
     }
 
     [Fact]
-    public void Remediate_RefusesAnUnknownActionAndAMissingPlan_WithExitOne()
+    public void Remediate_ExitsOne_OnAnUnknownActionAMissingOrChangedPlan_OrNothingRemoved()
     {
         Lab.Require();
         var (code, r) = Remediate(new RemediationPlan { Action = "format_disk" });
         Assert.Equal((1, "Acción no reconocida: format_disk"), (code, r.Message));
         Assert.Equal(1, ProgramRunner.Run("--remediate /no/existe/plan.json").ExitCode);
+
+        // A process already gone and a Run value that does not exist: warnings only, nothing removed.
+        using var gone = Sleeper();
+        gone.Kill();
+        gone.WaitForExit();
+        (code, r) = Remediate(new RemediationPlan { Action = "remove_persistence", ProcessId = gone.Id, RegistryHive = "HKCU", RegistryKeyPath = RunKey, RegistryValueName = "NoExiste" + gone.Id });
+        Assert.Equal((1, false, 2), (code, r.Ok, r.Steps.Count));
+
+        // The window passes the plan's SHA-256: a plan file changed after that is not run.
+        string dir = Lab.NewDir(), kept = Path.Combine(dir, "kept.txt"), planPath = Path.Combine(dir, "plan.json");
+        File.WriteAllText(kept, "sigue aquí");
+        File.WriteAllText(planPath, JsonSerializer.Serialize(new RemediationPlan { Action = "disconnect_wifi" }));
+        string sha;
+        using (var sha256 = System.Security.Cryptography.SHA256.Create()) sha = BitConverter.ToString(sha256.ComputeHash(File.ReadAllBytes(planPath))).Replace("-", "");
+        File.WriteAllText(planPath, JsonSerializer.Serialize(new RemediationPlan { Action = "quarantine_file", FilePath = kept }));
+        Assert.Equal(1, ProgramRunner.Run($"--remediate \"{planPath}\" --plan-sha256 {sha}").ExitCode);
+        Assert.True(File.Exists(kept));
     }
 
     [Fact]
@@ -175,8 +192,13 @@ public class JobsCliTests
         File.WriteAllText(Path.Combine(site, "up.php"), "<?php eval(base64_decode($_POST['x'])); ?>");
         using var toSuspend = Sleeper();
         using var toKill = Sleeper();
+        string answer = Path.Combine(Lab.Data, "credui-answer.json"), oldAnswer = File.ReadAllText(answer), marker = Path.Combine(dir, "ps-ran.txt");
+        File.Delete(Path.Combine(Lab.Home, ".local", "share", "CalveNia", "owner-pin.json"));
+        Assert.True(OwnerSecurityService.ConfigurePin("4826", null).Ok);
         try
         {
+            // The owner proves it: the shield with the Windows password typed at the prompt, PowerShell with the PIN.
+            File.WriteAllText(answer, JsonSerializer.Serialize(new { password = "Propietario-Lab-1" }));
             var r = ProgramRunner.Mcp(null,
                 Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = true }),
                 Resource("quarantine/list"),
@@ -184,7 +206,8 @@ public class JobsCliTests
                 Tool("quarantine_or_kill", new { action = "kill", target = toKill.Id.ToString(), userConfirmed = true }),
                 Tool("deploy_shirudo_shield", new { name = "Word sin consola", parentProcesses = new[] { "WINWORD.EXE" }, blockedChildren = new[] { "powershell.exe" }, ownerVerified = true }),
                 Resource("shirudo/shields"),
-                Tool("scan_target_path", new { path = site }));
+                Tool("scan_target_path", new { path = site }),
+                Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x", ownerVerified = true, ownerPin = "4826" }));
 
             Assert.False(File.Exists(file));
             Assert.Contains(r[1].EnumerateArray(), e => Str(e, "Id") == Str(r[0].GetProperty("entry"), "Id") && Str(e, "RutaOriginal") == file);
@@ -196,8 +219,13 @@ public class JobsCliTests
             Assert.Contains(r[5].EnumerateArray(), s => Str(s, "Id") == Str(shield, "Id") && Str(s, "SignatureHmac") == Str(shield, "SignatureHmac"));
             var finding = Assert.Single(r[6].GetProperty("findings").EnumerateArray());
             Assert.Equal(("up.php", "CRITICAL", "1"), (Str(finding, "Archivo"), Str(finding, "Severidad"), Str(r[6], "suspiciousCount")));
+            Assert.True(r[7].GetProperty("Ok").GetBoolean() && File.Exists(marker), r[7].ToString());
         }
-        finally { toSuspend.Kill(); }
+        finally
+        {
+            toSuspend.Kill();
+            File.WriteAllText(answer, oldAnswer);
+        }
     }
 
     [Fact]
@@ -209,12 +237,15 @@ public class JobsCliTests
         var r = ProgramRunner.Mcp(null,
             Tool("deploy_shirudo_shield", new { name = "Sin owner", parentProcesses = new[] { "a.exe" }, blockedChildren = new[] { "b.exe" }, ownerVerified = false }),
             Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x", ownerVerified = false }),
+            // ownerVerified is only the client's word: a wrong owner PIN stops both.
+            Tool("deploy_shirudo_shield", new { name = "Sin owner", parentProcesses = new[] { "a.exe" }, blockedChildren = new[] { "b.exe" }, ownerVerified = true, ownerPin = "0000" }),
+            Tool("run_owner_powershell", new { command = $"Set-Content -Path '{marker}' -Value x", ownerVerified = true, ownerPin = "0000" }),
             Tool("quarantine_or_kill", new { action = "quarantine", target = file, userConfirmed = false }),
             Resource("shirudo/shields"));
 
-        Assert.All(r.Take(3), e => Assert.True(e.GetProperty("error").GetBoolean()));
-        Assert.All(r.Take(2), e => Assert.StartsWith("Salvaguarda Owner:", Str(e, "message")));
-        Assert.DoesNotContain(r[3].EnumerateArray(), s => Str(s, "Name") == "Sin owner");
+        Assert.All(r.Take(5), e => Assert.True(e.GetProperty("error").GetBoolean()));
+        Assert.All(r.Take(4), e => Assert.StartsWith("Salvaguarda Owner:", Str(e, "message")));
+        Assert.DoesNotContain(r[5].EnumerateArray(), s => Str(s, "Name") == "Sin owner");
         Assert.True(!File.Exists(marker) && File.Exists(file));
     }
 }

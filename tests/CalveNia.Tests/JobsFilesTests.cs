@@ -168,17 +168,30 @@ public class JobsFilesTests
         aes.IV = vault.Skip(6).Take(16).ToArray();
         Assert.Equal(bytes, aes.CreateDecryptor().TransformFinalBlock(vault, 22, vault.Length - 22));
         QuarantineService.RestoreFile(entry.Id);
+
+        // A manifest that cannot be read stops the next quarantine before the file moves, and is not rewritten.
+        string manifest = Path.Combine(Path.GetDirectoryName(entry.RutaBoveda)!, "manifest.json"), saved = File.ReadAllText(manifest);
+        File.WriteAllText(manifest, saved + "{");
+        try
+        {
+            Assert.ThrowsAny<JsonException>(() => QuarantineService.QuarantineFile(file, "prueba"));
+            Assert.True(File.Exists(file));
+            Assert.Equal(saved + "{", File.ReadAllText(manifest));
+        }
+        finally { File.WriteAllText(manifest, saved); }
     }
 
     [Fact]
-    public void Exclusion_MatchesTitleOrPathBySubstringIgnoringCase()
+    public void Exclusion_MatchesTheTitleOrAPathInTheFolder_IgnoringCase()
     {
-        var entry = RemediationService.AddExclusion("firewall PÚBLICO", "/opt/contabilidad", "Aprobado por operador");
+        var entry = RemediationService.AddExclusion("Perfil de firewall PÚBLICO desactivado", "/opt/contabilidad", "Aprobado por operador");
         try
         {
             Assert.True(RemediationService.IsExcluded("Perfil de Firewall público desactivado"));
+            Assert.False(RemediationService.IsExcluded("Perfil de Firewall público desactivado y sin reglas"));
             Assert.True(RemediationService.IsExcluded("Binario sin firma", "/OPT/Contabilidad/bin/nomina.exe"));
             Assert.False(RemediationService.IsExcluded("Binario sin firma", "/opt/otra/nomina.exe"));
+            Assert.False(RemediationService.IsExcluded("Binario sin firma", "/opt/contabilidad-vieja/nomina.exe"));
         }
         finally { RemediationService.RemoveExclusion(entry.Id); }
     }

@@ -73,6 +73,10 @@ public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
 
         var endless = await PhishingAndBreachService.InspectSuspiciousLinkAsync("http://tienda.lab/hop/0");
         Assert.Equal((9, "http://tienda.lab/hop/8"), (endless.RedirectChain.Count, endless.FinalUrl));
+        // "sat" inside another word is no mention of the SAT; a link that cannot be reached is not verified.
+        var word = await PhishingAndBreachService.InspectSuspiciousLinkAsync("http://tienda.lab/satisfaccion");
+        Assert.Equal("PRECAUCIÓN: Conexión Sin Cifrar", word.Verdict + ": " + string.Join(", ", word.Indicators.Select(i => i.Category)));
+        Assert.Equal("PRECAUCIÓN", (await PhishingAndBreachService.InspectSuspiciousLinkAsync("https://caido.lab/")).Verdict);
     }
 
     [Fact]
@@ -90,6 +94,9 @@ public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
         Assert.Equal((true, true, false), (signed.HasSpf, signed.HasDmarc, signed.CompromisedOrWeak));
         var bare = await PhishingAndBreachService.AuditEmailDomainAndExposureAsync("ventas@tienda.lab");
         Assert.Equal((false, false, true), (bare.HasSpf, bare.HasDmarc, bare.CompromisedOrWeak));
+        // A DNS query that fails (here the resolver refuses the empty name) says so, and marks nothing weak.
+        var failed = await PhishingAndBreachService.AuditEmailDomainAndExposureAsync("ventas@");
+        Assert.Equal((false, false), (failed.Ok, failed.CompromisedOrWeak));
     }
 
     [Fact]
@@ -132,6 +139,17 @@ public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
         Assert.Equal(["Objeto PDF activo detectado: /JS", "Objeto PDF activo detectado: /JavaScript"], Texts(script, "structuralIndicators"));
         var clean = Pick(Doc("minuta.docx", "word/document.xml"));
         Assert.Equal(("NONE", "[]"), (V(clean, "riskLevel"), V(clean, "structuralIndicators")));
+
+        // Word writes Target before TargetMode; a container that cannot be read is not called clean.
+        string template = Path.Combine(Win.WorkDir, "plantilla.docx");
+        using (var zip = ZipFile.Open(template, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("word/_rels/settings.xml.rels").Open()))
+            w.Write("<Relationships><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/attachedTemplate\" " +
+                "Target=\"http://plantillas.example/t.dotm\" TargetMode=\"External\"/></Relationships>");
+        Assert.Contains("Inyección de plantilla remota externa (Remote Template Injection) en .rels", DocumentShieldService.InspectDocument(template).StructuralIndicators);
+        string broken = Path.Combine(Win.WorkDir, "roto.docx");
+        File.WriteAllText(broken, "no es un contenedor");
+        Assert.Equal("MEDIUM", DocumentShieldService.InspectDocument(broken).RiskLevel);
     }
 
     [Fact]
@@ -167,7 +185,7 @@ public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
     [Fact]
     public void ShellOpens_FailUnderMono_AndOtherUrlsAreDropped()
     {
-        File.WriteAllText(Path.Combine(Win.WorkDir, "renleno-report.json"), "{}");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Win.Home, ".local/share/CalveNia")).FullName, "renleno-report.json"), "{}");
         // Each reaches Process.Start, whose Win32Exception MainForm shows as "Error en acción".
         foreach (var message in new object[] { new { action = "open_report" }, new { action = "open_appdata_folder" }, new { action = "open_external_url", url = "https://portal.example/ciberseguridad/" } })
         {

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using Xunit;
 
 namespace CalveNia.Tests;
@@ -22,5 +23,10 @@ public class McpServerTests
         Assert.True(analysis.GetProperty("IsSuspicious").GetBoolean());
         Assert.Equal(payload, analysis.GetProperty("DecodedBase64").GetString());
         Assert.Contains("T1059.001", analysis.GetProperty("MitreIds").EnumerateArray().Select(e => e.GetString()));
+
+        // A call that fails answers with its own id, so the client can match the error to it.
+        var call = JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 7, method = "tools/call", @params = new { name = "inspect_process", arguments = new { } } });
+        var error = JsonDocument.Parse(ProgramRunner.Run("--mcp", call + "\n").StdOut).RootElement;
+        Assert.Equal((7, -32603), (error.GetProperty("id").GetInt32(), error.GetProperty("error").GetProperty("code").GetInt32()));
     }
 }

@@ -17,6 +17,8 @@ public class PageTests
         win.WaitFor("quarantine_list");
         Assert.True(win.WaitFor("shield_state").GetProperty("running").GetBoolean());
         win.WaitFor("scan_result", 300);
+        // The report goes to the app's data folder, whatever the working directory (a start at sign-in runs in a system folder).
+        Assert.True(File.Exists(Path.Combine(win.Home, ".local/share/CalveNia/renleno-report.json")));
 
         win.Post(new { action = "no_such_action" });
         win.Post(new { action = "deep_inspect_ip", ip = "192.168.77.20" });

@@ -15,7 +15,7 @@ internal sealed class WindowHarness : IDisposable
     private int _seen;
     private readonly List<JsonElement> _pending = new();
 
-    /// <summary>The window's current directory (renleno-report.json lands here).</summary>
+    /// <summary>The window's current directory.</summary>
     public string WorkDir { get; }
     /// <summary>The window's own HOME: its LocalApplicationData (session, quarantine, exclusions...) is Home/.local/share.</summary>
     public string Home { get; }

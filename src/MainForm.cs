@@ -1068,7 +1068,7 @@ public sealed class MainForm : Form
             });
 
             _trayIcon.ShowBalloonTip(4500, $"Actualización CalveNia v{result.LatestVersion} disponible", 
-                AutoUpdateService.IsAutoUpdateEnabled() ? "Descargando y verificando actualización firmada en segundo plano..." : "Haz clic en 'Actualizar ahora' en la barra superior.", ToolTipIcon.Info);
+                AutoUpdateService.IsAutoUpdateEnabled() && result.Manifest.Mandatory ? "Descargando y verificando actualización firmada en segundo plano..." : "Haz clic en 'Actualizar ahora' en la barra superior.", ToolTipIcon.Info);
 
             // Auto-descarga silenciosa si está activado el piloto automático y es mandatoria
             if (AutoUpdateService.IsAutoUpdateEnabled() && result.Manifest.Mandatory)

@@ -48,7 +48,7 @@ static class Program
         ApplicationConfiguration.Initialize();
 
         // Prompt de encendido del protocolo LFPDPPP (Aceptación Informada y Expresa / Afirmativa)
-        if (!offline && !File.Exists("renleno-consent.json") && !acceptPrivacy)
+        if (!offline && !File.Exists(WindowsAuditService.ConsentFile) && !acceptPrivacy)
         {
             var result = MessageBox.Show(
                 "AVISO DE PRIVACIDAD — RENLENO SECURITY SENTINEL v9.6\n\n" +

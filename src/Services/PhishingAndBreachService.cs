@@ -52,7 +52,7 @@ namespace CalveNia.Services
             ("FedEx", "fedex", new[] { "fedex.com" }),
             ("Estafeta", "estafeta", new[] { "estafeta.com" }),
             ("WhatsApp", "whatsapp", new[] { "whatsapp.com", "whatsapp.net", "wa.me" }),
-            ("Microsoft / Outlook", "microsoft", new[] { "microsoft.com", "live.com", "office.com", "outlook.com" }),
+            ("Microsoft / Outlook", "microsoft", new[] { "microsoft.com", "live.com", "office.com", "outlook.com", "microsoftonline.com", "microsoft365.com" }),
             ("PayPal", "paypal", new[] { "paypal.com", "paypal.me" })
         };
 

@@ -360,10 +360,10 @@ public static class RemediationService
                     {
                         var ipStr = ip.ToString();
                         var ruleName = $"CalveNia_Block_{ipStr}";
-                        RunSilentNetsh($"advfirewall firewall add rule name=\"{ruleName}_IN\" dir=in action=block remoteip={ipStr}");
-                        RunSilentNetsh($"advfirewall firewall add rule name=\"{ruleName}_OUT\" dir=out action=block remoteip={ipStr}");
-                        result.Ok = true;
-                        result.Message = $"IP {ipStr} bloqueada en Firewall de Windows (entrada y salida).";
+                        var inOk = RunSilentNetsh($"advfirewall firewall add rule name=\"{ruleName}_IN\" dir=in action=block remoteip={ipStr}");
+                        var outOk = RunSilentNetsh($"advfirewall firewall add rule name=\"{ruleName}_OUT\" dir=out action=block remoteip={ipStr}");
+                        result.Ok = inOk && outOk;
+                        result.Message = result.Ok ? $"IP {ipStr} bloqueada en Firewall de Windows (entrada y salida)." : $"netsh no pudo crear las reglas de bloqueo de {ipStr} en el Firewall de Windows.";
                         result.Steps.Add($"Regla creada: {ruleName}_IN / {ruleName}_OUT");
                     }
                     else
@@ -373,9 +373,8 @@ public static class RemediationService
                     break;
 
                 case "disconnect_wifi":
-                    RunSilentNetsh("wlan disconnect");
-                    result.Ok = true;
-                    result.Message = "Interfaz Wi-Fi desconectada por protocolo de aislamiento de emergencia.";
+                    result.Ok = RunSilentNetsh("wlan disconnect");
+                    result.Message = result.Ok ? "Interfaz Wi-Fi desconectada por protocolo de aislamiento de emergencia." : "netsh no pudo desconectar la interfaz Wi-Fi.";
                     result.Steps.Add("Comando ejecutado: netsh wlan disconnect");
                     break;
 
@@ -544,11 +543,11 @@ public static class RemediationService
         return null;
     }
 
-    private static void RunSilentNetsh(string arguments)
+    private static bool RunSilentNetsh(string arguments)
     {
         var psi = new ProcessStartInfo { FileName = "netsh", Arguments = arguments, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
         using var proc = Process.Start(psi);
-        proc?.WaitForExit(5000);
+        return proc != null && proc.WaitForExit(5000) && proc.ExitCode == 0;
     }
 
     private static void TryDelete(string path)

@@ -14,8 +14,9 @@ namespace CalveNia.Services;
 /// </summary>
 public static class WindowsAuditService
 {
-    // Same relative file the window checks before its privacy prompt (current directory).
-    private const string ConsentFile = "renleno-consent.json";
+    // Same file the window checks before its privacy prompt, in LocalApplicationData\CalveNia: the
+    // working directory may not be writable (a program folder, or a system folder at sign-in).
+    internal static readonly string ConsentFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "renleno-consent.json");
     private const string KeyboardClassKey = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e96b-e325-11ce-bfc1-08002be10318}";
     private const string ConsentStoreKey = @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\";
     private static readonly string[] RunKeyPaths =
@@ -48,6 +49,7 @@ public static class WindowsAuditService
                 return false;
             }
         }
+        Directory.CreateDirectory(Path.GetDirectoryName(ConsentFile)!);
         File.WriteAllText(ConsentFile, JsonSerializer.Serialize(new { aceptado = true, fecha = DateTime.Now.ToString("O") }));
         return true;
     }

@@ -90,12 +90,13 @@ public class HostAuditTests
     public void CliWithoutConsent_NoAnswer_ExitsOneWithoutReport()
     {
         Lab.Require();
-        string work = Lab.NewDir();
+        string work = Lab.NewDir(), consent = Path.Combine(Lab.Home, ".local/share/CalveNia/renleno-consent.json");
+        File.Delete(consent);
         var (code, stdout, _) = ProgramRunner.Run("--cli --output r.json", stdin: null, workDir: work);
         Assert.Equal(1, code);
         Assert.Contains("AVISO DE PRIVACIDAD", stdout);
         Assert.False(File.Exists(Path.Combine(work, "r.json")));
-        Assert.False(File.Exists(Path.Combine(work, "renleno-consent.json")));
+        Assert.False(File.Exists(consent));
     }
 
     [Fact]

@@ -40,6 +40,8 @@ public class JobsCliTests
         {
             var (code, _, stderr) = ProgramRunner.Run("--cli --accept-privacy", workDir: work);
             Assert.True(code == 0, stderr);
+            // Consent is kept in the app's data folder, not in the working directory (which may not be writable).
+            Assert.True(File.Exists(Path.Combine(Lab.Home, ".local/share/CalveNia/renleno-consent.json")));
             Assert.Equal(Str(Json(Path.Combine(Lab.Data, "policy.json")), "fuente"), Str(Json(Path.Combine(work, "rules-cache-dotnet.json")), "Fuente"));
             var report = Json(Path.Combine(work, "renleno-report.json"));
             Assert.False(report.GetProperty("telemetryPayload").GetProperty("OfflineMode").GetBoolean());
@@ -122,6 +124,10 @@ public class JobsCliTests
             (code, r) = Remediate(new RemediationPlan { Action = "disconnect_wifi" });
             Assert.True(code == 0 && r.Ok, r.Message);
             Assert.Equal("disconnected", Str(Json(radioPath).GetProperty("interface"), "state"));
+            // No Wi-Fi adapter: netsh fails, and so does the step.
+            File.WriteAllText(radioPath, "{\"interface\": null, \"networks\": []}");
+            (code, r) = Remediate(new RemediationPlan { Action = "disconnect_wifi" });
+            Assert.Equal((1, false), (code, r.Ok));
         }
         finally
         {

@@ -77,6 +77,9 @@ public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
         var word = await PhishingAndBreachService.InspectSuspiciousLinkAsync("http://tienda.lab/satisfaccion");
         Assert.Equal("PRECAUCIÓN: Conexión Sin Cifrar", word.Verdict + ": " + string.Join(", ", word.Indicators.Select(i => i.Category)));
         Assert.Equal("PRECAUCIÓN", (await PhishingAndBreachService.InspectSuspiciousLinkAsync("https://caido.lab/")).Verdict);
+        // Microsoft's own sign-in host is one of its official domains.
+        var signIn = await PhishingAndBreachService.InspectSuspiciousLinkAsync("https://login.microsoftonline.com/");
+        Assert.DoesNotContain(signIn.Indicators, i => i.Category == "Suplantación de Identidad (Phishing)");
     }
 
     [Fact]

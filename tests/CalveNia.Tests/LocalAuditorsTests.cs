@@ -86,8 +86,11 @@ public class LocalAuditorsTests
         File.WriteAllText(Path.Combine(dir, ".gitignore"), "vendor/\n");
         Directory.CreateDirectory(Path.Combine(dir, "uploads"));
         File.WriteAllText(Path.Combine(dir, "uploads", "avatar.php"), "<?php if (isset($_GET['c'])) { system($_GET['c']); } ?>");
+        // A prepared statement is the safe form, not an injection.
+        File.WriteAllText(Path.Combine(dir, "login.php"), "<?php $stmt = $pdo->prepare('SELECT id FROM u WHERE email = ?'); $stmt->execute([$_POST['email']]); ?>");
 
         var report = await LocalWebFolderAuditorService.AuditLocalWebFolderAsync(dir);
+        Assert.DoesNotContain(report.Findings, f => f.Category == "Inyección (T1190)");
 
         Assert.True(report.Ok);
         Assert.Equal("php_apache", report.DetectedPlatformKey);

@@ -1014,11 +1014,10 @@ public sealed class MainForm : Form
 
                 case "open_report":
                 {
-                    // The same path RunFullAuditAsync writes; before the first audit the file is
-                    // not found and nothing opens.
-                    string reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "renleno-report.json");
-                    if (File.Exists(reportPath))
-                        Process.Start(new ProcessStartInfo(reportPath) { UseShellExecute = true });
+                    // The file RunFullAuditAsync writes; before the first audit it is not found and
+                    // nothing opens.
+                    if (File.Exists(ReportPath))
+                        Process.Start(new ProcessStartInfo(ReportPath) { UseShellExecute = true });
                     break;
                 }
 
@@ -1521,13 +1520,11 @@ public sealed class MainForm : Form
         // Filtrar hallazgos en lista blanca/exclusiones activas
         verdict.Hallazgos = (verdict.Hallazgos ?? []).Where(h => !RemediationService.IsExcluded(h.Titulo)).ToList();
 
-        // In LocalApplicationData\CalveNia, writable whatever the working directory (a start at
-        // sign-in runs in a system folder). open_report builds the same path. The report is
-        // overwritten on every audit and uses PascalCase names, unlike the camelCase JSON sent to the page.
-        string reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "renleno-report.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(reportPath)!);
+        // open_report opens the same file. The report is overwritten on every audit and uses
+        // PascalCase names, unlike the camelCase JSON sent to the page.
+        Directory.CreateDirectory(Path.GetDirectoryName(ReportPath)!);
         string json = JsonSerializer.Serialize(new { telemetry = _lastTelemetryContext, verdict }, new JsonSerializerOptions { WriteIndented = true });
-        await File.WriteAllTextAsync(reportPath, json);
+        await File.WriteAllTextAsync(ReportPath, json);
 
         SendToUi(new
         {
@@ -1561,6 +1558,12 @@ public sealed class MainForm : Form
                 .Concat(schedTasks.Select(t => new { estado = "Tarea Programada", proceso = t.Nombre, detalle = t.Valor }))
         });
     }
+
+    /// <summary>
+    /// In LocalApplicationData\CalveNia, writable whatever the working directory (a start at
+    /// sign-in runs in a system folder).
+    /// </summary>
+    private static readonly string ReportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia", "renleno-report.json");
 
     /// <summary>
     /// Ports not listed here are shown as a generic local service.

@@ -1550,7 +1550,7 @@ public sealed class MainForm : Form
                 puertos = net.PuertosTcpEscuchando.Select(p => new 
                 { 
                     puerto = p, 
-                    servicio = KnownPortLabels.TryGetValue(p, out var ip) ? ip : "Servicio local / aplicación" 
+                    servicio = KnownPortLabels.TryGetValue(p, out var label) ? label : "Servicio local / aplicación" 
                 }),
                 arpDevices = net.DispositivosArp
             },

@@ -272,8 +272,8 @@ public static class RenlenoMcpServer
 
             case "audit_windows_lpe":
                 {
-                    var initialAudit = WindowsAuditService.AuditScheduledTasks();
-                    return PrivilegeEscalationAuditService.AuditWindowsLpeVectors(initialAudit);
+                    var scheduledTasks = WindowsAuditService.AuditScheduledTasks();
+                    return PrivilegeEscalationAuditService.AuditWindowsLpeVectors(scheduledTasks);
                 }
 
             case "deploy_shirudo_shield":

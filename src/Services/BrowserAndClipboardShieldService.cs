@@ -275,7 +275,7 @@ public sealed class BrowserAndClipboardShieldService : IDisposable
                 {
                     DataType = kind,
                     OriginalMasked = masked,
-                    Hijacked = new stringHijackedValue { AttackerValue = attacker },
+                    Hijacked = new HijackedValue { AttackerValue = attacker },
                     RestoredOriginal = restored
                 });
                 OnClipboardHijackDetected?.Invoke(kind, masked, attacker);

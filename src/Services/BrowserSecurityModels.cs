@@ -36,11 +36,11 @@ public sealed class ClipBankerAlert
     public DateTime Timestamp { get; set; } = DateTime.Now;
     public string DataType { get; set; } = "";
     public string OriginalMasked { get; set; } = "";
-    public stringHijackedValue Hijacked { get; set; } = new();
+    public HijackedValue Hijacked { get; set; } = new();
     public bool RestoredOriginal { get; set; }
 }
 
-public sealed class stringHijackedValue
+public sealed class HijackedValue
 {
     public string AttackerValue { get; set; } = "";
 }

@@ -130,7 +130,7 @@ namespace CalveNia.Services {
             };
         }
 
-        // SDD-M5: contacta al webhook de chat en la nube. Si falla o estamos offline
+        // Contacta al webhook de chat en la nube. Si falla o estamos offline
         // devolvemos un mensaje estándar para que la UI siga respondiendo.
         public async Task<(string response, string detail)> SendChatMessageAsync(
             string mensaje,

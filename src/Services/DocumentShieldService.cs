@@ -9,7 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 namespace CalveNia.Services {
-    // ── SEGURIDAD DE DOCUMENTOS (M2) ─────────────────────────────────────────────
+    // ── SEGURIDAD DE DOCUMENTOS ─────────────────────────────────────────────
     // Niveles de análisis estructural:
     //   1) PDF — tokens críticos (/JS, /OpenAction, /AA, /Launch) con límite de palabra.
     //   2) Contenedores OOXML (DOCX, XLSX, PPTX, .rels) — descomprime el paquete y
@@ -77,7 +77,7 @@ namespace CalveNia.Services {
             }
             // Only the last two extensions are checked: "factura.pdf.exe" matches, "factura.exe"
             // and "a.pdf.x.exe" do not.
-            if (System.Text.RegularExpressions.Regex.IsMatch(info.Name,
+            if (Regex.IsMatch(info.Name,
                 @"\.(pdf|doc|docx|xls|xlsx|jpg|png|txt)\.(exe|scr|bat|cmd|vbs|js|ps1|hta|lnk)$",
                 RegexOptions.IgnoreCase)) {
                 report.StructuralIndicators.Add("Doble extensión engañosa detectada (" + info.Name + ")");
@@ -156,7 +156,7 @@ namespace CalveNia.Services {
             foreach (var tag in PdfDangerTags) {
                 // The trailing \b requires a non-word char after the tag, so "/JS" matches "/JS "
                 // but not "/JSON".
-                if (System.Text.RegularExpressions.Regex.IsMatch(rawPdf, System.Text.RegularExpressions.Regex.Escape(tag) + @"\b")) {
+                if (Regex.IsMatch(rawPdf, Regex.Escape(tag) + @"\b")) {
                     report.StructuralIndicators.Add("Objeto PDF activo detectado: " + tag);
                     // Only tags that can run code set the script flag; the others add an indicator
                     // alone, which yields MEDIUM.
@@ -226,9 +226,9 @@ namespace CalveNia.Services {
             // Decoding as UTF-16 and as Latin-1 catches interpreter names stored as two-byte text
             // and as single-byte text. Each name found adds its own indicator, so "powershell" and
             // "pwsh" can both appear.
-            string ascii = Encoding.Unicode.GetString(bytes);
+            string utf16 = Encoding.Unicode.GetString(bytes);
             string body = Encoding.Latin1.GetString(bytes);
-            string combined = ascii + "\n" + body;
+            string combined = utf16 + "\n" + body;
             foreach (var lolBin in new[] { "powershell", "pwsh", "cmd.exe", "mshta", "wscript", "cscript", "rundll32", "certutil", "curl" }) {
                 if (combined.Contains(lolBin, StringComparison.OrdinalIgnoreCase)) {
                     report.HasMacrosOrScripts = true;

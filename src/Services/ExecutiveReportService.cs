@@ -76,12 +76,11 @@ namespace CalveNia.Services {
             // different hashes and IDs.
             string rawHash = $"{auditTitle}|{targetSubject}|{score}|{now:O}|{Environment.MachineName}";
             var hashBytes = SHA256.HashData(Encoding.UTF8.GetBytes(rawHash));
-            // Despite the name this holds all 64 hex chars; the [..8] and [..36] slices below rely
-            // on that length.
-            string shortHash = Convert.ToHexString(hashBytes);
+            // All 64 hex chars; the [..8] and [..36] slices below rely on that length.
+            string hashHex = Convert.ToHexString(hashBytes);
             // Only the date and 8 hex chars form the ID, which is also the file name; a same-day
             // collision on those 8 chars overwrites the earlier file.
-            string certId = $"RENLENO-{now:yyyyMMdd}-{shortHash[..8]}";
+            string certId = $"RENLENO-{now:yyyyMMdd}-{hashHex[..8]}";
 
             // 85 and above is approved, 60 to 84 has observations, below 60 needs attention. The
             // score is shown as given, not clamped to 0..100.
@@ -167,7 +166,7 @@ namespace CalveNia.Services {
     </table>
 
     <div class=""seal"">
-      <span>Sello SHA-256: {shortHash[..36]}...</span>
+      <span>Sello SHA-256: {hashHex[..36]}...</span>
       <span>portal.example/ciberseguridad</span>
     </div>
   </div>

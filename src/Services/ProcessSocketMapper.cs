@@ -256,8 +256,7 @@ public static class ProcessSocketMapper
             bool signed = true;
             if (!string.IsNullOrEmpty(path))
             {
-                var res = RemediationService.VerifyDigitalSignature(path);
-                signed = res.Item1;
+                signed = RemediationService.VerifyDigitalSignature(path).Valid;
             }
             return (name, path, signed);
         }

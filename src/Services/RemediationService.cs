@@ -109,7 +109,7 @@ public static class RemediationService
         }
     }
 
-    public static ResolvedRemediationTarget ResolveTarget(string title, string detail, string? explicitPath, int? explicitPid, List<Models.RunKeyItem> runKeys)
+    public static ResolvedRemediationTarget ResolveTarget(string title, string detail, string? explicitPath, int? explicitPid, List<RunKeyItem> runKeys)
     {
         var resolved = new ResolvedRemediationTarget
         {
@@ -157,7 +157,7 @@ public static class RemediationService
         {
             try
             {
-                var base0 = !string.IsNullOrWhiteSpace(resolved.FilePath)
+                var baseName = !string.IsNullOrWhiteSpace(resolved.FilePath)
                     ? Path.GetFileNameWithoutExtension(resolved.FilePath)
                     : null;
 
@@ -166,12 +166,12 @@ public static class RemediationService
                     try
                     {
                         var pName = p.ProcessName;
-                        var exactMatch = !string.IsNullOrWhiteSpace(base0) &&
-                            pName.Equals(base0, StringComparison.OrdinalIgnoreCase);
-                        var prefixMatch = keywords.Any(kw =>
+                        var exactMatch = !string.IsNullOrWhiteSpace(baseName) &&
+                            pName.Equals(baseName, StringComparison.OrdinalIgnoreCase);
+                        var keywordMatch = keywords.Any(kw =>
                             kw.Length >= 5 && pName.Contains(kw, StringComparison.OrdinalIgnoreCase));
 
-                        if (exactMatch || prefixMatch)
+                        if (exactMatch || keywordMatch)
                         {
                             resolved.ProcessId = p.Id;
                             resolved.ProcessName = pName;

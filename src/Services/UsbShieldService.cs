@@ -321,7 +321,7 @@ namespace CalveNia.Services
                     // The drive is re-inspected here, so only threats present right now are
                     // handled, not those from an earlier report.
                     var report = InspectSingleRemovableDrive(drv);
-                    int disabledCount = 0;
+                    int quarantinedCount = 0;
                     int restoredCount = 0;
 
                     // Step 1: Quarantine malicious scripts & shortcuts
@@ -335,7 +335,7 @@ namespace CalveNia.Services
                             QuarantineService.QuarantineFile(malPath, $"Limpieza automática de Memoria USB ({drv.Name})");
                             // Counted only when no exception is thrown. Failed files are skipped
                             // silently.
-                            disabledCount++;
+                            quarantinedCount++;
                         }
                         catch { }
                     }
@@ -365,7 +365,7 @@ namespace CalveNia.Services
 
                     // Success is true even if some files or folders failed. The counts include
                     // only the successful ones.
-                    return (true, $"Memoria {drv.Name} limpia: {disabledCount} archivo(s) malicioso(s) enviado(s) a Cuarentena y {restoredCount} carpeta(s) oculta(s) recuperada(s) intactas.");
+                    return (true, $"Memoria {drv.Name} limpia: {quarantinedCount} archivo(s) malicioso(s) enviado(s) a Cuarentena y {restoredCount} carpeta(s) oculta(s) recuperada(s) intactas.");
                 }
                 catch (Exception ex)
                 {

@@ -53,7 +53,7 @@ public static class WebSiteAuditorService
             ConnectTimeout = TimeSpan.FromSeconds(12),
             SslOptions = new SslClientAuthenticationOptions
             {
-                RemoteCertificateValidationCallback = (a, cert, b, errors) =>
+                RemoteCertificateValidationCallback = (_, cert, _, errors) =>
                 {
                     capturedSslErrors = errors;
                     if (cert != null)
@@ -107,7 +107,7 @@ public static class WebSiteAuditorService
         // = 81 and scores 19.
         int score = 100;
 
-        // 1. CEVERIFICACIÓN TLS / HTTPS
+        // 1. VERIFICACIÓN TLS / HTTPS
         if (!report.UsesHttps)
         {
             score -= 35;
@@ -445,8 +445,8 @@ public static class WebSiteAuditorService
             // Authority keeps a non-default port. This request follows redirects, so a redirect
             // that ends in success counts as present.
             var secTxtUri = new Uri(new Uri($"{targetUri.Scheme}://{targetUri.Authority}"), "/.well-known/security.txt");
-            using var itxResp = await client.GetAsync(secTxtUri);
-            report.HasSecurityTxt = itxResp.IsSuccessStatusCode;
+            using var secTxtResp = await client.GetAsync(secTxtUri);
+            report.HasSecurityTxt = secTxtResp.IsSuccessStatusCode;
         }
         catch { report.HasSecurityTxt = false; }
 

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Reflection;
 
 namespace CalveNia
 {
@@ -108,7 +107,7 @@ namespace System.Net.Http
         private SslClientAuthenticationOptions _sslOptions = new();
 
         /// <summary>Kept for the callers; net48's handler has no separate connect timeout, so the client's Timeout bounds it.</summary>
-        public TimeSpan ConnectTimeout { get; set; } = Threading.Timeout.InfiniteTimeSpan;
+        public TimeSpan ConnectTimeout { get; set; } = Timeout.InfiniteTimeSpan;
 
         public SslClientAuthenticationOptions SslOptions
         {

@@ -13,7 +13,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     using Microsoft.Web.WebView2.Core;
 
-    public class WebView2 : System.Windows.Forms.Control
+    public class WebView2 : Control
     {
         public Color DefaultBackgroundColor { get => BackColor; set => BackColor = value; }
         public CoreWebView2? CoreWebView2 { get; private set; }

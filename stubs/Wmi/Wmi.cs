@@ -15,23 +15,19 @@ public class ManagementException : SystemException
 
 public class PropertyData
 {
-    internal PropertyData(string name, object? value) { Name = name; Value = value; }
-    public string Name { get; }
+    internal PropertyData(object? value) => Value = value;
     public object? Value { get; }
 }
 
-public class PropertyDataCollection : IEnumerable<PropertyData>
+public class PropertyDataCollection
 {
     private readonly Dictionary<string, PropertyData> _props = new(StringComparer.OrdinalIgnoreCase);
     internal PropertyDataCollection(IEnumerable<KeyValuePair<string, object?>> values)
     {
-        foreach (var kv in values) _props[kv.Key] = new PropertyData(kv.Key, kv.Value);
+        foreach (var kv in values) _props[kv.Key] = new PropertyData(kv.Value);
     }
     public PropertyData this[string propertyName] =>
         _props.TryGetValue(propertyName, out var p) ? p : throw new ManagementException("Not found ");
-    public int Count => _props.Count;
-    public IEnumerator<PropertyData> GetEnumerator() => _props.Values.GetEnumerator();
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public class ManagementBaseObject : IDisposable
@@ -51,7 +47,6 @@ public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDi
 {
     private readonly List<ManagementObject> _items;
     internal ManagementObjectCollection(List<ManagementObject> items) => _items = items;
-    public int Count => _items.Count;
     public IEnumerator<ManagementBaseObject> GetEnumerator() => _items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     public void Dispose() { }
@@ -217,7 +212,7 @@ internal sealed class ProcImage
             if (argv.Length == 0 || exe == null)
                 return new ProcImage { ParentPid = ppid, Name = comm };   // kernel thread or not ours to read
 
-            int image = 0;
+            int imageIndex = 0;
             if (Hosts.IsMatch(Path.GetFileName(exe)))
             {
                 var cwd = ReadLink(dir + "/cwd");
@@ -226,7 +221,7 @@ internal sealed class ProcImage
                     if (argv[i] is "-c" or "-m" or "-e") break;
                     if (argv[i].StartsWith("-")) continue;
                     var candidate = Path.IsPathRooted(argv[i]) || cwd == null ? argv[i] : Path.Combine(cwd, argv[i]);
-                    if (File.Exists(candidate)) { image = i; exe = Path.GetFullPath(candidate); }
+                    if (File.Exists(candidate)) { imageIndex = i; exe = Path.GetFullPath(candidate); }
                     break;
                 }
             }
@@ -236,7 +231,7 @@ internal sealed class ProcImage
                 ParentPid = ppid,
                 Name = Path.HasExtension(file) ? file : file + ".exe",
                 ExecutablePath = exe,
-                CommandLine = string.Join(" ", argv.Skip(image).Select(QuoteArg))
+                CommandLine = string.Join(" ", argv.Skip(imageIndex).Select(QuoteArg))
             };
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or FormatException or ArgumentException)

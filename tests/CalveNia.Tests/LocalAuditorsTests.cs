@@ -17,8 +17,8 @@ public class LocalAuditorsTests
     private static async Task WithEventLog(Func<Task> body)
     {
         Lab.Require();
-        string? labLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
-        string root = labLog != null && labLog.StartsWith("local:") ? labLog.Substring(6) : Path.GetTempPath();
+        string? labEventLogType = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+        string root = labEventLogType != null && labEventLogType.StartsWith("local:") ? labEventLogType.Substring(6) : Path.GetTempPath();
         string dir = Path.Combine(root, "test-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + dir);
         try
@@ -29,7 +29,7 @@ public class LocalAuditorsTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", labLog);
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", labEventLogType);
             Directory.Delete(dir, true);
         }
     }

@@ -7,7 +7,7 @@ namespace CalveNia.Tests;
 /// <summary>Starts the built CalveNia.exe the way the README does (under Mono here).</summary>
 internal static class ProgramRunner
 {
-    public static string ExePath => typeof(CalveNia.MainForm).Assembly.Location;
+    public static string ExePath => typeof(MainForm).Assembly.Location;
 
     public static (int ExitCode, string StdOut, string StdErr) Run(string args, string? stdin = null, string? workDir = null, int timeoutMs = 120_000)
     {

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace CalveNia.Tests;
 
-/// <summary>Issue 11, files/findings/settings page jobs in the real window (lab), then the rules they rest on.</summary>
-public class JobsFilesTests
+/// <summary>Files, findings and settings page actions in the real window (lab), then the rules they rest on.</summary>
+public class FilesAndFindingsTests
 {
     /// <summary>A reply's value by dotted path ("usb.summary"), as text.</summary>
     private static string S(JsonElement e, string path) => path.Split('.').Aggregate(e, (x, n) => x.GetProperty(n)).ToString();
@@ -24,10 +24,10 @@ public class JobsFilesTests
     }
 
     private static void SignUp(WindowHarness win) =>
-        Ask(win, new { action = "auth_register", email = $"jobs-{Guid.NewGuid():N}@mail.example", password = "clave-segura-1", displayName = "Ana" }, "auth_result");
+        Ask(win, new { action = "auth_register", email = $"files-{Guid.NewGuid():N}@mail.example", password = "clave-segura-1", displayName = "Ana" }, "auth_result");
 
     [Fact]
-    public void FilesJobs_QuarantinePathRestorePick_KillPid_IgnoreFinding_ThroughThePage()
+    public void Files_QuarantinePathRestorePick_KillPid_IgnoreFinding_ThroughThePage()
     {
         using var win = new WindowHarness();
         string desktop = Path.Combine(win.Home, "Desktop"), doc = Path.Combine(desktop, "cotizacion.docm");
@@ -80,7 +80,7 @@ public class JobsFilesTests
     }
 
     [Fact]
-    public void AccountSettingsBrowserAndUsbJobs_ThroughThePage()
+    public void AccountSettingsBrowserAndUsb_ThroughThePage()
     {
         using var win = new WindowHarness();
         Ask(win, new { action = "toggle_clipboard_guard" }, "auth_required");
@@ -107,7 +107,7 @@ public class JobsFilesTests
     }
 
     [Fact]
-    public void FindingJobs_ExcludeRemoveResolve_AndShieldToggle_ThroughThePage()
+    public void Findings_ExcludeRemoveResolve_AndShieldToggle_ThroughThePage()
     {
         Lab.Require();
         string dir = Lab.NewDir(), updater = Path.Combine(dir, "LabUpdater.exe"), miner = Path.Combine(dir, "labminer");

@@ -1,14 +1,13 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using CalveNia.Models;
 using CalveNia.Services;
 using Xunit;
 
 namespace CalveNia.Tests;
 
-/// <summary>The first commit's host code (sockets, process monitor, owner PowerShell) in the lab.</summary>
-public class HostStandInTests
+/// <summary>The host code (sockets, process monitor, owner PowerShell) in the lab.</summary>
+public class SocketsAndProcessesTests
 {
     [Fact]
     public void HostSockets_ListAListeningSocketWithItsOwnerPid()

@@ -8,8 +8,8 @@ using static CalveNia.Tests.ProgramRunner;
 
 namespace CalveNia.Tests;
 
-/// <summary>Issue 11, CLI part (in the lab): --cli online, --remediate for each action, the window's remediate_finding, MCP.</summary>
-public class JobsCliTests
+/// <summary>In the lab: --cli online, --remediate for each action, the window's remediate_finding, MCP.</summary>
+public class CliAndRemediationTests
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
@@ -33,7 +33,7 @@ public class JobsCliTests
     public void CliOnline_FetchesThePolicy_VerdictFromTheCloudOnItsPayload_ThenMcpServesIt()
     {
         Lab.Require();
-        string work = Lab.NewDir(), name = "JobsCliVbs" + Path.GetFileName(work);
+        string work = Lab.NewDir(), name = "CliVbs" + Path.GetFileName(work);
         using (var k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(name, @"wscript.exe C:\Users\Public\upd.vbs");
         using var proc = Sleeper();
         try
@@ -69,7 +69,7 @@ public class JobsCliTests
     public void Remediate_RemovePersistence_DeletesRunValueWithBackup_QuarantinesFile_KillsProcess()
     {
         Lab.Require();
-        string dir = Lab.NewDir(), exe = Path.Combine(dir, "evilupd.exe"), name = "JobsCli" + Path.GetFileName(dir);
+        string dir = Lab.NewDir(), exe = Path.Combine(dir, "evilupd.exe"), name = "Cli" + Path.GetFileName(dir);
         File.WriteAllText(exe, "MZ actualizador falso");
         using (var k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(name, $"\"{exe}\" --silent");
         using var proc = Sleeper();
@@ -77,14 +77,14 @@ public class JobsCliTests
         var (code, r) = Remediate(new RemediationPlan
         {
             Action = "remove_persistence", RegistryHive = "HKCU", RegistryKeyPath = RunKey, RegistryValueName = name,
-            FilePath = exe, ProcessId = proc.Id, Motivo = "jobs-cli " + name
+            FilePath = exe, ProcessId = proc.Id, Motivo = "cli " + name
         });
 
         Assert.Equal((0, 3), (code, r.Steps.Count));
         Assert.True(r.Ok, r.Message);
         Assert.True(proc.WaitForExit(5000));
         using (var k = Registry.CurrentUser.OpenSubKey(RunKey)) Assert.True(k!.GetValue(name) == null && !File.Exists(exe));
-        Assert.Contains(QuarantineService.ListEntries(), e => e.RutaOriginal == exe && e.Motivo == "jobs-cli " + name);
+        Assert.Contains(QuarantineService.ListEntries(), e => e.RutaOriginal == exe && e.Motivo == "cli " + name);
         string backups = Path.Combine(Lab.Home, ".local", "share", "CalveNia", "Quarantine", "reg-backups.json");
         var backup = Json(backups).EnumerateArray().Single(b => Str(b, "Name") == name);
         Assert.Equal(("HKCU", $"\"{exe}\" --silent"), (Str(backup, "Hive"), Str(backup, "Value")));
@@ -167,13 +167,13 @@ public class JobsCliTests
     public void Window_RemediateFinding_RelaunchesWithRemediateAndReadsItsResult()
     {
         using var win = new WindowHarness();
-        win.Post(new { action = "auth_register", email = $"jobs-cli-{Guid.NewGuid():N}@mail.example", password = "Lab-remedia-1" });
+        win.Post(new { action = "auth_register", email = $"cli-{Guid.NewGuid():N}@mail.example", password = "Lab-remedia-1" });
         Assert.True(win.WaitFor("auth_result").GetProperty("ok").GetBoolean());
 
         string exe = Path.Combine(win.Home, "AppData-upd.exe");
         File.WriteAllText(exe, "MZ persistencia de prueba");
         using var proc = Sleeper();
-        win.Post(new { action = "remediate_finding", filePath = exe, pid = proc.Id, motivo = "jobs-cli ventana" });
+        win.Post(new { action = "remediate_finding", filePath = exe, pid = proc.Id, motivo = "cli ventana" });
         // xdotool does not match the non-ASCII letters of Mono's window titles: an ASCII part of the title.
         WindowHarness.Answer("Autorizaci");
 
@@ -184,7 +184,7 @@ public class JobsCliTests
         // The relaunched program shares the window's HOME: its vault, and no plan or result file left once read.
         string appData = Path.Combine(win.Home, ".local", "share", "CalveNia");
         var entry = Json(Path.Combine(appData, "Quarantine", "manifest.json"))[0];
-        Assert.Equal((exe, "jobs-cli ventana"), (Str(entry, "RutaOriginal"), Str(entry, "Motivo")));
+        Assert.Equal((exe, "cli ventana"), (Str(entry, "RutaOriginal"), Str(entry, "Motivo")));
         Assert.Empty(Directory.GetFiles(appData, "remediate-*"));
     }
 

@@ -9,13 +9,13 @@ using Xunit;
 namespace CalveNia.Tests;
 
 /// <summary>labweb.py on 192.168.77.21 and one window signed in through the page on a new, unpaid account.</summary>
-public sealed class JobsWebLab : IDisposable
+public sealed class PageServicesLab : IDisposable
 {
     private readonly Process _web;
     private readonly Lazy<WindowHarness> _win;
     internal WindowHarness Win => _win.Value;
 
-    public JobsWebLab()
+    public PageServicesLab()
     {
         Lab.Require();
         string d = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "calvenia-web")).FullName;
@@ -46,8 +46,8 @@ public sealed class JobsWebLab : IDisposable
     }
 }
 
-/// <summary>Page actions of the first commit's services in the real window; paid ones stop at the gate and their services are called directly.</summary>
-public class JobsWebTests(JobsWebLab lab) : IClassFixture<JobsWebLab>
+/// <summary>Page actions of the web, mail and document services in the real window; paid ones stop at the gate and their services are called directly.</summary>
+public class PageServicesTests(PageServicesLab lab) : IClassFixture<PageServicesLab>
 {
     private WindowHarness Win => lab.Win;
 

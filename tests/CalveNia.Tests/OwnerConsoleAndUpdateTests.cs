@@ -8,8 +8,8 @@ using Xunit;
 
 namespace CalveNia.Tests;
 
-/// <summary>Owner console, Shirudo, paid gate and OTA jobs (issue 11), run in the lab.</summary>
-public class JobsOwnerTests
+/// <summary>Owner console, Shirudo, paid gate and OTA updates, run in the lab.</summary>
+public class OwnerConsoleAndUpdateTests
 {
     private static readonly string AppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CalveNia");
 
@@ -228,8 +228,8 @@ public class JobsOwnerTests
         File.Delete(zip);
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             foreach (var name in new[] { escapingEntry, "CalveNia.exe" }.OfType<string>())
-                using (var entry = archive.CreateEntry(name).Open())
-                    entry.Write(Staged, 0, Staged.Length);
+                using (var stream = archive.CreateEntry(name).Open())
+                    stream.Write(Staged, 0, Staged.Length);
         var manifest = new UpdateManifest
         {
             Version = version,
